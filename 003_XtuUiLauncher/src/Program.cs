@@ -62,8 +62,6 @@ namespace XtuUiLauncher
                 bool creationSucceeded = Launcher.TryCreateLauncher(out launcherInstance);
 
                 BravaRex.Common.Log.LogInformation("Starting the XTU UI");
-                ThreadPool.QueueUserWorkItem((ctx) => { LaunchXtuUi(args); });
-
                 // Initiate a minimal cover hack so our UI doesn't get switched out of focus
                 using (var form = new Form()
                 {
@@ -73,6 +71,8 @@ namespace XtuUiLauncher
                     Size = new System.Drawing.Size(1, 1),
                 })
                 {
+                    // The UI is started once the form runs, so that Application.Exit finds it open.
+                    form.Shown += (sender, e) => ThreadPool.QueueUserWorkItem((ctx) => { LaunchXtuUi(args); });
                     Application.Run(form);
                 }
 

@@ -16,7 +16,7 @@ namespace XtuUiLauncher
 
         public bool TryShellExecute(string shellExec, string args, bool launchTopMost, out int pid)
         {
-            Log.LogInformation("TryShellExecute Called - Exec: {0}, Args: {1}");
+            Log.LogInformation("TryShellExecute Called - Exec: {0}, Args: {1}", shellExec, args);
 
             try
             {
