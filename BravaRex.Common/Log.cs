@@ -44,6 +44,26 @@ namespace BravaRex.Common
             Write("Error", format, args);
         }
 
+        public static void LogImportant(string format, params object[] args)
+        {
+            Write("Important", format, args);
+        }
+
+        public static void LogCritical(string format, params object[] args)
+        {
+            Write("Critical", format, args);
+        }
+
+        public static void LogWarning(object value)
+        {
+            Write("Warning", Convert.ToString(value), null);
+        }
+
+        public static void LogError(object value)
+        {
+            Write("Error", Convert.ToString(value), null);
+        }
+
         private static void Write(string level, string format, object[] args)
         {
             // Messages without arguments are written as they are: they may hold braces.

@@ -24,7 +24,7 @@ namespace BctCore.Models
         /// Initializes a new instance of the AcpiMonitoringModel class
         /// </summary>
         /// <param name="acpiMonitoring">Acpi Monitor to read</param>
-        public AcpiMonitoringModel([Microsoft.Practices.Unity.Dependency("Acpi")] IHardwareMonitorDebug acpiMonitoring)
+        public AcpiMonitoringModel([Unity.Dependency("Acpi")] IHardwareMonitorDebug acpiMonitoring)
         {
             Contract.Assert(acpiMonitoring != null, "ACPI Hardware Monitor Debug interface must not be null");
             this.acpiDebug = acpiMonitoring;
@@ -60,7 +60,7 @@ namespace BctCore.Models
         /// <summary>
         /// Initialize the model data by reading control availability and current values
         /// </summary>
-        [Microsoft.Practices.Unity.InjectionMethod]
+        [Unity.InjectionMethod]
         public void Initialize()
         {
             // Replaces the cache rather than appending, so a second call never duplicates

@@ -29,7 +29,7 @@ namespace BctCore.Models
         /// </summary>
         /// <param name="acpiDevice">To control how to call into the acpi interface </param>
         /// <param name="acpiHardwareService">Provides the ability to read and serialize/deserialize acpi data</param>
-        public AcpiRealtimeControlsModel([Microsoft.Practices.Unity.Dependency("Acpi")] IHardwareAccessDevice acpiDevice, IAcpiHardwareService acpiHardwareService)
+        public AcpiRealtimeControlsModel([Unity.Dependency("Acpi")] IHardwareAccessDevice acpiDevice, IAcpiHardwareService acpiHardwareService)
         {
             this.acpiRealtimeDevice = acpiDevice;
             this.acpiHardwareService = acpiHardwareService;
@@ -85,7 +85,7 @@ namespace BctCore.Models
         /// <summary>
         /// Initialize the model data by reading control availability and current values
         /// </summary>
-        [Microsoft.Practices.Unity.InjectionMethod]
+        [Unity.InjectionMethod]
         public void Initialize()
         {
             Log.LogImportant("Initializing AcpiRealtimeControlsModel");

@@ -83,7 +83,7 @@ namespace BctCore.Models
         /// <summary>
         /// Load data from the HW
         /// </summary>
-        [Microsoft.Practices.Unity.InjectionMethod]
+        [Unity.InjectionMethod]
         public void Initialize()
         {
             // The dependency may be null, so it is resolved from the container before use.

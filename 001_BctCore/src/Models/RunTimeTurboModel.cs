@@ -26,7 +26,7 @@ namespace BctCore.Models
         /// Initializes a new instance of the RunTimeTurboModel class
         /// This constructor defines how to find the acpi device to use
         /// </summary>
-        [Microsoft.Practices.Unity.InjectionConstructor]
+        [Unity.InjectionConstructor]
         public RunTimeTurboModel()
         {
             try

@@ -7,7 +7,7 @@ namespace BctCore.Models
     using BravaRex.HardwareAccessInterfaces;
     using BravaRex.HardwareServices;
     using BravaRex.HardwareServices.SystemSimulator;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;

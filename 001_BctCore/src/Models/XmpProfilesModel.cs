@@ -4,7 +4,7 @@ using HardwareAccess;
 using BravaRex.Common;
 using BravaRex.HardwareAccess;
 using BravaRex.HardwareServices.SystemSimulator;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Linq;
