@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+
+namespace BravaRex.Common
+{
+    /// <summary>
+    /// One tuning control as a hardware access device offers it.
+    /// </summary>
+    public class TuningControlData
+    {
+        public uint ControlId { get; set; }
+
+        public decimal Active { get; set; }
+
+        public decimal Default { get; set; }
+
+        public IEnumerable<decimal> SupportedValues { get; set; }
+
+        public bool Settable { get; set; }
+
+        public bool RebootRequired { get; set; }
+    }
+
+    /// <summary>
+    /// The outcome of a write to a hardware access device.
+    /// </summary>
+    public enum WriteResult
+    {
+        Success,
+        NackReturned,
+        Failed
+    }
+
+    /// <summary>
+    /// Processor families, oldest first: parts of a family below 6 cannot be unlocked.
+    /// </summary>
+    public enum ProcessorFamily
+    {
+        Unknown = 0,
+        SkyLake = 6,
+        KabyLake = 7,
+        CoffeeLake = 8
+    }
+}
