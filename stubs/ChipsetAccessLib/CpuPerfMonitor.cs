@@ -7,25 +7,11 @@ using BravaRex.HardwareServices;
 
 namespace ChipsetAccessLib
 {
-    public interface ICpuPerfMonitor
+    /// <summary>
+    /// The COM interface answers the same members as the service over it.
+    /// </summary>
+    public interface ICpuPerfMonitor : IHardwareMonitorService
     {
-        uint ActiveCoreCount { get; }
-
-        uint ActiveLogicalProcCount { get; }
-
-        CpuMonEnum EnabledMonitors { get; }
-
-        float ThrottlePercent { get; }
-
-        ulong TurboBoostFrequency { get; }
-
-        ulong GraphicsFrequency { get; }
-
-        Array ReadCpuThermals();
-
-        void StartMonitor(CpuMonEnum hardwareMonitorType);
-
-        void StopMonitor();
     }
 
     public class CpuPerfMonitorClass : ICpuPerfMonitor
