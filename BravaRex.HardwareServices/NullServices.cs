@@ -108,6 +108,12 @@ namespace BravaRex.HardwareServices
 
         public uint Write(uint controlId, uint value) => NotAvailable;
 
+        public byte[] GetXmpProfile(uint profile, out uint status)
+        {
+            status = NotAvailable;
+            return null;
+        }
+
         public IEnumerable<uint> GetSupportedMonitors() => Enumerable.Empty<uint>();
 
         public uint ReadMonitor(uint monitorId)

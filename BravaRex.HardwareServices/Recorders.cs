@@ -128,6 +128,14 @@ namespace BravaRex.HardwareServices
             return result;
         }
 
+        public byte[] GetXmpProfile(uint profile, out uint status)
+        {
+            uint result = 0;
+            var data = this.Record(AcpiMethodCallType.GetXmpProfile, profile, () => this.service.GetXmpProfile(profile, out result), () => result);
+            status = result;
+            return data;
+        }
+
         private byte[] Record(AcpiMethodCallType method, uint controlId, Func<byte[]> call, Func<uint> status)
         {
             var record = new AcpiMethodCallRecord { MethodCall = method, ImplementationType = controlId };

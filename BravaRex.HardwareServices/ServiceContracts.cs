@@ -100,7 +100,9 @@ namespace BravaRex.HardwareServices
         GDSV = 2,
         GetSupportedDiscreteValues = GDSV,
         Read = 3,
-        Write = 4
+        Write = 4,
+        GXMP = 5,
+        GetXmpProfile = GXMP
     }
 
     public interface IAcpiHardwareService
@@ -112,10 +114,15 @@ namespace BravaRex.HardwareServices
         byte[] Read(uint controlId, out uint status);
 
         uint Write(uint controlId, uint value);
+
+        /// <summary>
+        /// The values of XMP profile 1 or 2.
+        /// </summary>
+        byte[] GetXmpProfile(uint profile, out uint status);
     }
 
     /// <summary>
-    /// One call to the ACPI methods; ImplementationType is the control id the call was for (0 for GACI).
+    /// One call to the ACPI methods; ImplementationType is the control id (or XMP profile) the call was for, 0 for GACI.
     /// </summary>
     public class AcpiMethodCallRecord
     {
