@@ -37,6 +37,7 @@ namespace BravaRex.Common
         Core3TurboBoost = 32,
         Core4TurboBoost = 33,
         Core5TurboBoost = 34,
+        ProcessorClock = 48,
         RunTimeTurboOverride = 63
     }
 

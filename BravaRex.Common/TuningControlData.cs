@@ -41,3 +41,14 @@ namespace BravaRex.Common
         CoffeeLake = 8
     }
 }
+
+namespace BravaRex.Common
+{
+    /// <summary>
+    /// One monitor as a hardware monitor access offers it.
+    /// </summary>
+    public class HardwareMonitorData
+    {
+        public uint MonitorId { get; set; }
+    }
+}

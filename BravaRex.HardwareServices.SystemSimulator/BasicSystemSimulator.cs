@@ -34,6 +34,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
         private RawWatchdog watchdog = new RawWatchdog();
         private RawPlatformDetect platform = new RawPlatformDetect();
         private TimeSpan samplingPeriod = TimeSpan.FromSeconds(1);
+        private uint smiAddress;
 
         /// <summary>
         /// Reads a simulation file's text; false when it holds no simulation options or cannot be read.
@@ -62,6 +63,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
                     this.sections = found;
                     this.options = this.Table<SimulationOptions>("SIMULATION_OPTIONS").Single();
                     this.bios = this.Table<BiosDeviceInput>("BIOS");
+                    this.smiAddress = this.Table<RawSmiAddress>("SMIADDRESS").Select(a => a.Address).FirstOrDefault();
                     this.msrs = this.Table<RawMsr>("MSR").ToDictionary(m => (uint)ParseNumber(m.Address), m => ParseNumber(m.Value));
                     this.mailbox = this.Table<RawOcMailboxCommand>("OCMAILBOXCOMMANDS");
                     this.pci = this.Table<RawPciAccessData>("PCIDATA").ToDictionary(p => p.Address, p => p.DataValue);
@@ -198,6 +200,8 @@ namespace BravaRex.HardwareServices.SystemSimulator
         }
 
         // ACPI methods
+
+        public uint SmiAddress => this.smiAddress;
 
         public byte[] GetAvailableControls(out uint status)
         {

@@ -60,6 +60,11 @@ namespace BravaRex.HardwareServices.SystemSimulator
         public int SmiActiveValue { get; set; }
     }
 
+    public class RawSmiAddress
+    {
+        public uint Address { get; set; }
+    }
+
     public class RawXmpInput
     {
         public uint Id { get; set; }

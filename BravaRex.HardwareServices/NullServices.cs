@@ -88,6 +88,8 @@ namespace BravaRex.HardwareServices
 
         public TimeSpan SamplingPeriod => TimeSpan.FromSeconds(1);
 
+        public uint SmiAddress => 0;
+
         public byte[] GetAvailableControls(out uint status)
         {
             status = NotAvailable;

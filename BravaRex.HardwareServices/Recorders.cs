@@ -97,6 +97,8 @@ namespace BravaRex.HardwareServices
             }
         }
 
+        public uint SmiAddress => this.service.SmiAddress;
+
         public byte[] GetAvailableControls(out uint status)
         {
             uint result = 0;

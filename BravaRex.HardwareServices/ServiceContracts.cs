@@ -107,6 +107,11 @@ namespace BravaRex.HardwareServices
 
     public interface IAcpiHardwareService
     {
+        /// <summary>
+        /// The I/O port that the BIOS takes software SMIs on, as its ACPI tables name it.
+        /// </summary>
+        uint SmiAddress { get; }
+
         byte[] GetAvailableControls(out uint status);
 
         byte[] GetSupportedDiscreteValues(uint controlId, out uint status);
