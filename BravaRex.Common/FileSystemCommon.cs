@@ -18,6 +18,11 @@ namespace BravaRex.Common
             get { return Path.Combine(IntelAppDataDirectory, "Xtu"); }
         }
 
+        public static string BetLogDataDirectory
+        {
+            get { return Path.Combine(IntelAppDataDirectory, "Bet", "Logs"); }
+        }
+
         public static string XtuLogDataDirectory
         {
             get { return Path.Combine(XtuDataDirectory, "Logs"); }

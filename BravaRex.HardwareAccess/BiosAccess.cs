@@ -4,7 +4,6 @@ using System.Linq;
 using BravaRex.Common;
 using BravaRex.HardwareAccessInterfaces;
 using BravaRex.HardwareServices;
-using HardwareAccess;
 
 namespace BravaRex.HardwareAccess
 {
@@ -134,17 +133,27 @@ namespace BravaRex.HardwareAccess
     }
 
     /// <summary>
-    /// The BIOS controls in the SMI settings block: a write takes effect at the next boot.
+    /// The BIOS controls in the SMI settings block, read once at start: a write takes effect at
+    /// the next boot.
     /// </summary>
     public class SmiTuning : IHardwareAccessDevice
     {
         private readonly IAcpiHwInit init;
         private readonly ISmiHardwareService smi;
+        private readonly List<SmiSettingEntry> entries = new List<SmiSettingEntry>();
 
         public SmiTuning(IAcpiHwInit init, ISmiHardwareService smi)
         {
             this.init = init;
             this.smi = smi;
+            try
+            {
+                this.entries.AddRange(SmiHardwareSerialization.FromReadValues(smi.Read()));
+            }
+            catch (Exception e)
+            {
+                Log.LogError(e + "The SMI settings block cannot be read");
+            }
         }
 
         public bool IsRealTimeDevice => false;
@@ -159,7 +168,7 @@ namespace BravaRex.HardwareAccess
             get
             {
                 var result = new List<TuningControlData>();
-                foreach (var entry in SmiHardwareSerialization.FromReadValues(this.smi.Read()))
+                foreach (var entry in this.entries)
                 {
                     var control = this.init.AvailableControls.FirstOrDefault(c => c.ControlId == entry.ControlId);
                     if (control != null && control.SupportedValues.Any(s => s.HardwareValue == entry.SettingValue))
@@ -183,17 +192,17 @@ namespace BravaRex.HardwareAccess
         public WriteResult Write(uint controlId, decimal value)
         {
             var setting = AcpiHwInit.Setting(this.init, controlId, value);
-            var entries = SmiHardwareSerialization.FromReadValues(this.smi.Read()).ToList();
-            var entry = entries.FirstOrDefault(e => e.ControlId == controlId);
+            var entry = this.entries.FirstOrDefault(e => e.ControlId == controlId);
             if (setting == null || entry == null)
             {
                 return WriteResult.Failed;
             }
 
-            entry.SettingValue = setting.HardwareValue;
+            var written = this.entries.Select(e => new SmiSettingEntry { ControlId = e.ControlId, SettingValue = e == entry ? setting.HardwareValue : e.SettingValue });
             try
             {
-                this.smi.Write(SmiHardwareSerialization.ToWriteValues(entries));
+                this.smi.Write(SmiHardwareSerialization.ToWriteValues(written));
+                entry.SettingValue = setting.HardwareValue;
                 return WriteResult.Success;
             }
             catch (Exception e)

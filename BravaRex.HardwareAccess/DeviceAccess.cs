@@ -9,13 +9,15 @@ using PlatformDetection;
 namespace BravaRex.HardwareAccess
 {
     /// <summary>
-    /// The run-time turbo override (control 63): the processor's performance ratio, set at once
-    /// through its MSR, between the maximum non-turbo ratio and the 1-core turbo ratio limit.
+    /// The run-time turbo override (control 63) of the client parts that have one (model 0x2A): the
+    /// processor's performance ratio, set at once through its MSR, between the maximum non-turbo
+    /// ratio and the 1-core turbo ratio limit.
     /// </summary>
     public class RealTimeTurboOverrideAccess : IHardwareAccessDevice
     {
         private const uint RunTimeTurboOverrideId = (uint)TuningControlId.RunTimeTurboOverride;
-        private const uint SandyBridgeEModel = 0x2D;
+        private const uint SandyBridgeModel = 0x2A;
+        protected const uint SandyBridgeEModel = 0x2D;
 
         private readonly MsrAccess msrAccess;
         private readonly IPlatformDetect platformDetect;
@@ -78,7 +80,7 @@ namespace BravaRex.HardwareAccess
 
         protected virtual bool IsSupportedModel(uint model)
         {
-            return model != SandyBridgeEModel;
+            return model == SandyBridgeModel;
         }
 
         protected static uint ProcessorModelNumber(uint signature)
@@ -88,7 +90,7 @@ namespace BravaRex.HardwareAccess
     }
 
     /// <summary>
-    /// The run-time turbo override on the server parts (model 0x2D), where the other one is not offered.
+    /// The run-time turbo override of the server parts (model 0x2D).
     /// </summary>
     public class SnbERealTimeTurbo : RealTimeTurboOverrideAccess
     {
@@ -99,7 +101,7 @@ namespace BravaRex.HardwareAccess
 
         protected override bool IsSupportedModel(uint model)
         {
-            return !base.IsSupportedModel(model);
+            return model == SandyBridgeEModel;
         }
     }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BravaRex.Common;
-using HardwareAccess;
 
 namespace BravaRex.HardwareAccessInterfaces
 {
@@ -202,10 +201,7 @@ namespace BravaRex.HardwareAccess
 
         IEnumerable<HardwareMonitorDetail> PerformRead();
     }
-}
 
-namespace HardwareAccess
-{
     /// <summary>
     /// One value of an XMP memory profile.
     /// </summary>

@@ -1,5 +1,4 @@
 using BctCore.Interfaces;
-using HardwareAccess;
 using Intel.Overclocking.SDK.XtuMetadata;
 using BravaRex.Common;
 using BravaRex.HardwareAccess;

@@ -320,6 +320,7 @@ namespace BctCore.Models
             if (simulateWatchdog)
             {
                 systemLogs.LogSystemMessage(BctCore.DataStructures.StatusType.Info, "Watchdog is being simulated");
+                watchdogService = simulator;
                 // WatchdogLoaded is also set when simulated, so it means the watchdog is
                 // available, not that a driver loaded.
                 WatchdogLoaded = true;

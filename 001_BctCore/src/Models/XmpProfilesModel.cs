@@ -1,6 +1,5 @@
 using BctCore.DataStructures;
 using BctCore.Interfaces;
-using HardwareAccess;
 using BravaRex.Common;
 using BravaRex.HardwareAccess;
 using BravaRex.HardwareServices.SystemSimulator;
