@@ -19,9 +19,9 @@ namespace BravaRex.Common
 
         public void PrepareAppForRestartOnOsLoad()
         {
-            string program = Assembly.GetEntryAssembly().Location;
             using (var service = Connect())
             {
+                string program = Assembly.GetEntryAssembly().Location;
                 var task = service.NewTask();
                 task.Principal.RunLevel = TaskRunLevel.Highest;
                 task.Triggers.Add(new LogonTrigger());

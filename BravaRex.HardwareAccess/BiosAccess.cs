@@ -62,6 +62,19 @@ namespace BravaRex.HardwareAccess
 
         public uint SmiAddress { get; }
 
+        internal static TuningControlData TuningControl(AcpiHardwareControlData control, uint hardwareValue, bool rebootRequired)
+        {
+            return new TuningControlData
+            {
+                ControlId = control.ControlId,
+                Active = Display(control, hardwareValue),
+                Default = Display(control, control.DefaultValue),
+                SupportedValues = control.SupportedValues.Select(s => s.DisplayValue).ToList(),
+                Settable = true,
+                RebootRequired = rebootRequired
+            };
+        }
+
         internal static decimal Display(AcpiHardwareControlData control, uint hardwareValue)
         {
             var setting = control.SupportedValues.FirstOrDefault(s => s.HardwareValue == hardwareValue);
@@ -104,15 +117,7 @@ namespace BravaRex.HardwareAccess
                     var data = this.acpi.Read(control.ControlId, out status);
                     if (status == 0 && data != null)
                     {
-                        result.Add(new TuningControlData
-                        {
-                            ControlId = control.ControlId,
-                            Active = AcpiHwInit.Display(control, AcpiHardwareSerialization.FromReadBiosSetting(data).CurrentValue),
-                            Default = AcpiHwInit.Display(control, control.DefaultValue),
-                            SupportedValues = control.SupportedValues.Select(s => s.DisplayValue).ToList(),
-                            Settable = true,
-                            RebootRequired = false
-                        });
+                        result.Add(AcpiHwInit.TuningControl(control, AcpiHardwareSerialization.FromReadBiosSetting(data).CurrentValue, false));
                     }
                 }
 
@@ -173,15 +178,7 @@ namespace BravaRex.HardwareAccess
                     var control = this.init.AvailableControls.FirstOrDefault(c => c.ControlId == entry.ControlId);
                     if (control != null && control.SupportedValues.Any(s => s.HardwareValue == entry.SettingValue))
                     {
-                        result.Add(new TuningControlData
-                        {
-                            ControlId = control.ControlId,
-                            Active = AcpiHwInit.Display(control, entry.SettingValue),
-                            Default = AcpiHwInit.Display(control, control.DefaultValue),
-                            SupportedValues = control.SupportedValues.Select(s => s.DisplayValue).ToList(),
-                            Settable = true,
-                            RebootRequired = true
-                        });
+                        result.Add(AcpiHwInit.TuningControl(control, entry.SettingValue, true));
                     }
                 }
 

@@ -242,6 +242,16 @@ namespace Tests
         }
 
         [Fact]
+        public void RestartManagerKeepsTheRestartTaskOnceAnApplyNeedsIt()
+        {
+            // The Windows task scheduler is not here: each call that reaches it fails.
+            var manager = new BctRestartManager();
+            Assert.Throws<PlatformNotSupportedException>(() => manager.CleanupRebootIfNecessary());
+            Assert.Throws<PlatformNotSupportedException>(() => manager.StartOnReboot(true));
+            manager.CleanupRebootIfNecessary();
+        }
+
+        [Fact]
         public void SystemLogKeepsAndRaisesEachMessage()
         {
             var log = new SystemLog();
