@@ -31,6 +31,18 @@ namespace BravaRex.Common
     }
 
     /// <summary>
+    /// The processor models that some rules tell apart.
+    /// </summary>
+    public enum ProcessorModel
+    {
+        Unknown,
+        Nehalem,
+        Asgard,
+        AsgardEP,
+        AsgardXE
+    }
+
+    /// <summary>
     /// Processor families, oldest first: parts of a family below 6 cannot be unlocked.
     /// </summary>
     public enum ProcessorFamily

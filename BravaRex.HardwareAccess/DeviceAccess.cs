@@ -4,7 +4,6 @@ using System.Linq;
 using BravaRex.Common;
 using BravaRex.HardwareAccessInterfaces;
 using BravaRex.HardwareServices;
-using PlatformDetection;
 
 namespace BravaRex.HardwareAccess
 {
@@ -20,12 +19,10 @@ namespace BravaRex.HardwareAccess
         protected const uint SandyBridgeEModel = 0x2D;
 
         private readonly MsrAccess msrAccess;
-        private readonly IPlatformDetect platformDetect;
 
-        public RealTimeTurboOverrideAccess(IMsrService msrService, IPlatformDetect platformDetect)
+        public RealTimeTurboOverrideAccess(IMsrService msrService)
         {
             this.msrAccess = new MsrAccess(msrService);
-            this.platformDetect = platformDetect;
         }
 
         public bool IsRealTimeDevice => true;
@@ -38,7 +35,7 @@ namespace BravaRex.HardwareAccess
             {
                 try
                 {
-                    if (!this.IsSupportedModel(ProcessorModelNumber(this.platformDetect.ProcessorSignature)))
+                    if (!this.IsSupportedModel(MsrAccess.ModelNumber(this.msrAccess.ReadCpuInfo(1)[0])))
                     {
                         return new List<TuningControlData>();
                     }
@@ -82,11 +79,6 @@ namespace BravaRex.HardwareAccess
         {
             return model == SandyBridgeModel;
         }
-
-        protected static uint ProcessorModelNumber(uint signature)
-        {
-            return ((signature >> 12) & 0xF0) | ((signature >> 4) & 0xF);
-        }
     }
 
     /// <summary>
@@ -94,8 +86,8 @@ namespace BravaRex.HardwareAccess
     /// </summary>
     public class SnbERealTimeTurbo : RealTimeTurboOverrideAccess
     {
-        public SnbERealTimeTurbo(IMsrService msrService, IPlatformDetect platformDetect)
-            : base(msrService, platformDetect)
+        public SnbERealTimeTurbo(IMsrService msrService)
+            : base(msrService)
         {
         }
 

@@ -38,6 +38,11 @@ namespace BravaRex.HardwareAccessInterfaces
     public interface IMsrAccess
     {
         ulong ReadMsr(BravaRex.HardwareAccess.MsrFieldId field);
+
+        /// <summary>
+        /// What CPUID answers for the leaf: EAX, EBX, ECX and EDX.
+        /// </summary>
+        List<uint> ReadCpuInfo(uint leaf);
     }
 }
 
@@ -87,6 +92,8 @@ namespace BravaRex.HardwareAccess
     public interface IPlatformInformation
     {
         ProcessorFamily ProcessorFamily { get; }
+
+        ProcessorModel ProcessorModel { get; }
 
         bool IsUnlockedPart { get; }
 

@@ -4,7 +4,6 @@ using System.Linq;
 using BravaRex.Common;
 using BravaRex.HardwareAccessInterfaces;
 using BravaRex.HardwareServices;
-using PlatformDetection;
 
 namespace BravaRex.HardwareAccess
 {
@@ -112,6 +111,19 @@ namespace BravaRex.HardwareAccess
             return info.Extract(this.msrService.ReadMsr(info.Address));
         }
 
+        public List<uint> ReadCpuInfo(uint leaf)
+        {
+            return this.msrService.ReadCpuId(leaf).ToList();
+        }
+
+        /// <summary>
+        /// The display model number (extended model and model) of a CPUID leaf 1 signature.
+        /// </summary>
+        public static uint ModelNumber(uint signature)
+        {
+            return ((signature >> 12) & 0xF0) | ((signature >> 4) & 0xF);
+        }
+
         public void WriteMsr(MsrFieldId field, ulong value)
         {
             var info = Fields[field];
@@ -136,25 +148,40 @@ namespace BravaRex.HardwareAccess
     }
 
     /// <summary>
-    /// The processor: its family from its signature, the rest from its MSRs.
+    /// The processor: its family and model from its CPUID signature, the rest from its MSRs.
     /// </summary>
     public class PlatformInformation : IPlatformInformation
     {
         private readonly IMsrAccess msrAccess;
-        private readonly IPlatformDetect platformDetect;
 
-        public PlatformInformation(IMsrAccess msrAccess, IPlatformDetect platformDetect)
+        public PlatformInformation(IMsrAccess msrAccess)
         {
             this.msrAccess = msrAccess;
-            this.platformDetect = platformDetect;
+        }
+
+        public ProcessorModel ProcessorModel
+        {
+            get
+            {
+                switch (MsrAccess.ModelNumber(this.msrAccess.ReadCpuInfo(1)[0]))
+                {
+                    case 0x1A:
+                    case 0x1E:
+                    case 0x1F:
+                    case 0x2E:
+                        return ProcessorModel.Nehalem;
+                    default:
+                        return ProcessorModel.Unknown;
+                }
+            }
         }
 
         public ProcessorFamily ProcessorFamily
         {
             get
             {
-                uint signature = this.platformDetect.ProcessorSignature;
-                uint model = ((signature >> 12) & 0xF0) | ((signature >> 4) & 0xF);
+                uint signature = this.msrAccess.ReadCpuInfo(1)[0];
+                uint model = MsrAccess.ModelNumber(signature);
                 uint stepping = signature & 0xF;
                 if (((signature >> 8) & 0xF) != 6)
                 {

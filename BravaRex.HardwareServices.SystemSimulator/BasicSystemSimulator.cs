@@ -25,6 +25,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
         private SimulationOptions options = new SimulationOptions();
         private List<BiosDeviceInput> bios = new List<BiosDeviceInput>();
         private Dictionary<uint, ulong> msrs = new Dictionary<uint, ulong>();
+        private Dictionary<uint, uint[]> cpuId = new Dictionary<uint, uint[]>();
         private List<RawOcMailboxCommand> mailbox = new List<RawOcMailboxCommand>();
         private Dictionary<uint, uint> pci = new Dictionary<uint, uint>();
         private Dictionary<uint, uint> mchBar = new Dictionary<uint, uint>();
@@ -65,6 +66,7 @@ namespace BravaRex.HardwareServices.SystemSimulator
                     this.bios = this.Table<BiosDeviceInput>("BIOS");
                     this.smiAddress = this.Table<RawSmiAddress>("SMIADDRESS").Select(a => a.Address).FirstOrDefault();
                     this.msrs = this.Table<RawMsr>("MSR").ToDictionary(m => (uint)ParseNumber(m.Address), m => ParseNumber(m.Value));
+                    this.cpuId = this.Table<RawCpuId>("CPUID").ToDictionary(c => (uint)ParseNumber(c.Leaf), c => new[] { c.Eax, c.Ebx, c.Ecx, c.Edx }.Select(r => (uint)ParseNumber(r)).ToArray());
                     this.mailbox = this.Table<RawOcMailboxCommand>("OCMAILBOXCOMMANDS");
                     this.pci = this.Table<RawPciAccessData>("PCIDATA").ToDictionary(p => p.Address, p => p.DataValue);
                     this.mchBar = this.Table<RawMchBarData>("MCHBAROFFSET").ToDictionary(m => m.OffsetId, m => m.DataValue);
@@ -103,6 +105,14 @@ namespace BravaRex.HardwareServices.SystemSimulator
             lock (this.syncRoot)
             {
                 return Lookup(this.msrs, address, "MSR");
+            }
+        }
+
+        public uint[] ReadCpuId(uint leaf)
+        {
+            lock (this.syncRoot)
+            {
+                return (uint[])Lookup(this.cpuId, leaf, "CPUID leaf").Clone();
             }
         }
 
@@ -379,7 +389,6 @@ namespace BravaRex.HardwareServices.SystemSimulator
 
         public bool IsiGfxPresent => this.platform.IsiGfxPresent;
 
-        public uint ProcessorSignature => this.platform.ProcessorSignature;
 
         private static ulong ParseNumber(string text)
         {

@@ -116,8 +116,22 @@ namespace BravaRex.HardwareServices.SystemSimulator
     public class RawPlatformDetect
     {
         public bool IsiGfxPresent { get; set; }
+    }
 
-        public uint ProcessorSignature { get; set; }
+    /// <summary>
+    /// What CPUID answers for one leaf.
+    /// </summary>
+    public class RawCpuId
+    {
+        public string Leaf { get; set; }
+
+        public string Eax { get; set; }
+
+        public string Ebx { get; set; }
+
+        public string Ecx { get; set; }
+
+        public string Edx { get; set; }
     }
 
     public class RawAcpiMonitoringPeriod

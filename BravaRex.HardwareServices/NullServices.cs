@@ -12,6 +12,8 @@ namespace BravaRex.HardwareServices
 
         public ulong ReadMsr(uint address) => 0;
 
+        public uint[] ReadCpuId(uint leaf) => new uint[4];
+
         public void WriteMsr(uint address, ulong value) { }
     }
 

@@ -12,6 +12,11 @@ namespace BravaRex.HardwareServices
 
         ulong ReadMsr(uint address);
 
+        /// <summary>
+        /// What CPUID answers for the leaf: EAX, EBX, ECX and EDX.
+        /// </summary>
+        uint[] ReadCpuId(uint leaf);
+
         void WriteMsr(uint address, ulong value);
     }
 

@@ -194,15 +194,15 @@ namespace Tests
             Assert.Empty(IoC.Resolve<IRunTimeTurboModel>().SupportedValues);
 
             var simulator = new BasicSystemSimulator();
-            Assert.True(simulator.Load(File.ReadAllText(BctCoreFixture.SampleFile).Replace("|True|0x906EA|", "|True|0x206A7|")));
-            var model = new RunTimeTurboModel(new RealTimeTurboOverrideAccess(simulator, simulator));
+            Assert.True(simulator.Load(File.ReadAllText(BctCoreFixture.SampleFile).Replace("|0x1|0x906EA|", "|0x1|0x206A7|")));
+            var model = new RunTimeTurboModel(new RealTimeTurboOverrideAccess(simulator));
             Assert.True(model.IsSupported);
             Assert.Equal(47m, model.ActiveValue);
             Assert.Equal(37m, model.SupportedValues.First());
             Assert.True(model.SetActiveValue(40));
             Assert.Equal(40m, model.ActiveValue);
             Assert.False(model.SetActiveValue(48));
-            Assert.False(new RunTimeTurboModel(new SnbERealTimeTurbo(simulator, simulator)).IsSupported);
+            Assert.False(new RunTimeTurboModel(new SnbERealTimeTurbo(simulator)).IsSupported);
         }
 
         [Fact]
@@ -267,7 +267,7 @@ namespace Tests
         {
             var dump = SystemDumpModel.Dump();
             Assert.DoesNotContain("ERROR:", dump);
-            foreach (var section in new[] { "[SIMULATION_OPTIONS]", "[SMIADDRESS]", "[MSR]", "[OCMAILBOXCOMMANDS]", "[BIOS]", "[DISCRETE.2]", "[XMP.1]", "[WATCHDOG]", "[PLATFORMDETECT]", "[ACPIMONITORINGTHERMAL]", "[MCHBAROFFSET]", "[PCIDATA]", "[ICCINPUT]", "[VALIDATION_ERRORS]" })
+            foreach (var section in new[] { "[SIMULATION_OPTIONS]", "[SMIADDRESS]", "[MSR]", "[CPUID]", "[OCMAILBOXCOMMANDS]", "[BIOS]", "[DISCRETE.2]", "[XMP.1]", "[WATCHDOG]", "[PLATFORMDETECT]", "[ACPIMONITORINGTHERMAL]", "[MCHBAROFFSET]", "[PCIDATA]", "[ICCINPUT]", "[VALIDATION_ERRORS]" })
             {
                 Assert.Contains(section, dump);
             }

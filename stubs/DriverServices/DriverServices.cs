@@ -24,6 +24,8 @@ namespace BravaRex.HardwareServices
 
         public ulong ReadMsr(uint address) => throw Device.Absent("The IOC BIOS driver");
 
+        public uint[] ReadCpuId(uint leaf) => throw Device.Absent("The IOC BIOS driver");
+
         public void WriteMsr(uint address, ulong value) => throw Device.Absent("The IOC BIOS driver");
     }
 

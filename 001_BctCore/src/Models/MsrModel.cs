@@ -48,7 +48,8 @@ namespace BctCore.Models
         }
 
         /// <summary>
-        /// The [MSR] table of the simulation file: each register that holds a field, as it reads.
+        /// The [MSR] and [CPUID] tables of the simulation file: each register that holds a field,
+        /// and the CPUID leaves of the processor's signature and brand string, as they read.
         /// </summary>
         public string ReadCpuInfo()
         {
@@ -65,7 +66,22 @@ namespace BctCore.Models
                 }
             }
 
-            return "[MSR]\r\n" + TableReader<RawMsr>.WriteItems(registers);
+            var leaves = new List<RawCpuId>();
+            foreach (uint leaf in new[] { 0x1u, 0x80000000u, 0x80000002u, 0x80000003u, 0x80000004u })
+            {
+                try
+                {
+                    var registersOfLeaf = this.msrService.ReadCpuId(leaf).Select(r => string.Format("0x{0:X}", r)).ToArray();
+                    leaves.Add(new RawCpuId { Leaf = string.Format("0x{0:X}", leaf), Eax = registersOfLeaf[0], Ebx = registersOfLeaf[1], Ecx = registersOfLeaf[2], Edx = registersOfLeaf[3] });
+                }
+                catch (Exception e)
+                {
+                    Log.LogError(e + string.Format("Exception reading CPUID leaf 0x{0:X}", leaf));
+                }
+            }
+
+            return "[MSR]\r\n" + TableReader<RawMsr>.WriteItems(registers)
+                + "\r\n\r\n@\r\n\r\n[CPUID]\r\n" + TableReader<RawCpuId>.WriteItems(leaves);
         }
     }
 }
