@@ -4,40 +4,42 @@ using System.Collections.Generic;
 namespace BravaRex.Common
 {
     /// <summary>
-    /// The tuning control ids that the code names.
+    /// The tuning control ids that the code names. 0, 6, 19 and 20 are read by number
+    /// (DerivedControls): the maximum non-turbo ratio, the memory clock, the memory multiplier and
+    /// the QPI multiplier.
     /// </summary>
     public enum TuningControlId : uint
     {
-        EistControl = 1,
-        CoreTurboBoostEnable = 2,
-        CoreTurboVoltage = 3,
-        OverrideTurboVoltage = 4,
-        UncoreTurboVoltage = 5,
-        CurrentBclkToUncoreMultiplierMapping = 6,
-        MemoryClockToBclkRatioDy0 = 7,
-        NehalemPowerLimitOneEnable = 8,
-        NehalemTdc = 9,
-        NehalemTdp = 10,
-        NehalemTurboVoltageOffset = 11,
-        SandybridgeGfxCoreLim = 12,
-        SandybridgeGfxCoreLimitEnable = 13,
-        SandybridgeGfxCoreVidLockEnable = 14,
-        SandybridgeIaCoreLim = 15,
-        SandybridgeIaCoreLimitEnable = 16,
-        SandybridgeIaCoreVidLockEnable = 17,
-        SandybridgePackageLongLimit = 18,
-        SandybridgePackagePowerLimitEnable = 19,
-        SandybridgePackageShortLimit = 20,
-        SandybridgePackageShortTermLimitEnable = 21,
-        SandybridgePackageShortTime = 22,
-        SandybridgePackageTdp = 23,
+        ProcessorClock = 1,
+        EistControl = 2,
+        CoreTurboBoostEnable = 3,
+        CoreTurboVoltage = 4,
+        OverrideTurboVoltage = 5,
+        UncoreTurboVoltage = 7,
+        CurrentBclkToUncoreMultiplierMapping = 8,
+        MemoryClockToBclkRatioDy0 = 9,
+        NehalemPowerLimitOneEnable = 10,
+        NehalemTdc = 11,
+        NehalemTdp = 12,
+        NehalemTurboVoltageOffset = 13,
+        SandybridgeGfxCoreLim = 14,
+        SandybridgeGfxCoreLimitEnable = 15,
+        SandybridgeGfxCoreVidLockEnable = 16,
+        SandybridgeIaCoreLim = 17,
+        SandybridgeIaCoreLimitEnable = 18,
+        SandybridgeIaCoreVidLockEnable = 21,
+        SandybridgePackageLongLimit = 22,
+        SandybridgePackagePowerLimitEnable = 23,
+        SandybridgePackageShortLimit = 24,
+        SandybridgePackageShortTermLimitEnable = 25,
+        SandybridgePackageShortTime = 26,
+        SandybridgePackageTdp = 27,
         Core0TurboBoost = 29,
         Core1TurboBoost = 30,
         Core2TurboBoost = 31,
         Core3TurboBoost = 32,
         Core4TurboBoost = 33,
         Core5TurboBoost = 34,
-        ProcessorClock = 48,
         RunTimeTurboOverride = 63
     }
 

@@ -64,6 +64,11 @@ namespace BravaRex.Common
             Write("Error", Convert.ToString(value), null);
         }
 
+        public static void LogError(Exception exception, string message)
+        {
+            Write("Error", message + Environment.NewLine + exception, null);
+        }
+
         private static void Write(string level, string format, object[] args)
         {
             // Messages without arguments are written as they are: they may hold braces.

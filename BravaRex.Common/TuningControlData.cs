@@ -13,6 +13,11 @@ namespace BravaRex.Common
 
         public decimal Default { get; set; }
 
+        /// <summary>
+        /// The value the control had when the system started.
+        /// </summary>
+        public decimal AtBoot { get; set; }
+
         public IEnumerable<decimal> SupportedValues { get; set; }
 
         public bool Settable { get; set; }
@@ -56,6 +61,14 @@ namespace BravaRex.Common
 
 namespace BravaRex.Common
 {
+    public static class VersionInformation
+    {
+        /// <summary>
+        /// The version of the product's assemblies.
+        /// </summary>
+        public static string Version => typeof(VersionInformation).Assembly.GetName().Version.ToString();
+    }
+
     /// <summary>
     /// One monitor as a hardware monitor access offers it.
     /// </summary>

@@ -98,8 +98,7 @@ namespace BravaRex.HardwareAccess
     }
 
     /// <summary>
-    /// The processor clocks of the integrated clock controller, in MHz, each its own control
-    /// from TuningControlId.ProcessorClock on.
+    /// The processor clocks of the integrated clock controller, in MHz: the processor clock control.
     /// </summary>
     public class IccTuning : IIccTuningAccess
     {
@@ -118,7 +117,6 @@ namespace BravaRex.HardwareAccess
             get
             {
                 var clocks = new List<IccClockData>();
-                uint index = 0;
                 foreach (var clockId in this.icc.GetClockId(IccClockUsage.CpuCore))
                 {
                     ulong current = this.icc.ReadRuntimeClockSetting(clockId);
@@ -130,7 +128,7 @@ namespace BravaRex.HardwareAccess
 
                     clocks.Add(new IccClockData
                     {
-                        ControlId = (uint)TuningControlId.ProcessorClock + index++,
+                        ControlId = (uint)TuningControlId.ProcessorClock,
                         IccClockId = clockId,
                         CurrentValue = current / HertzPerMegahertz,
                         CurrentClockValue = current,

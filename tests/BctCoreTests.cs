@@ -84,7 +84,7 @@ namespace Tests
             model.Initialize();
             var gaci = model.AcpiRecordList.Single(r => r.MethodName == AcpiMethodCallType.GACI.ToString());
             Assert.Equal("/graphics/base_checkmark_32.png", gaci.ImagePath);
-            Assert.Equal(11 * 36, gaci.OutputLength);
+            Assert.Equal(12 * 36, gaci.OutputLength);
             Assert.Contains(model.AcpiRecordList, r => r.MethodName == AcpiMethodCallType.GDSV.ToString() && r.Input == "2");
         }
 
@@ -97,7 +97,7 @@ namespace Tests
             Assert.True(model.ApplyChange(34, 50));
             Assert.Equal(50u, model.RefreshValue(34));
             Assert.False(model.ApplyChange(34, 81));
-            Assert.Throws<InvalidOperationException>(() => model.RefreshValue(3));
+            Assert.Throws<InvalidOperationException>(() => model.RefreshValue(4));
         }
 
         [Fact]
@@ -118,18 +118,18 @@ namespace Tests
         public void SmiProposesAndWritesTheSettingsBlock()
         {
             var model = IoC.Resolve<ISmiModel>();
-            var item = model.SmiItems.Single(i => i.Id == 23);
+            var item = model.SmiItems.Single(i => i.Id == 27);
             Assert.Equal(95u, item.ActiveBiosValue);
             Assert.Equal(95m, item.ActiveDisplayValue);
 
             item.ProposedValue = item.SupportedValues.Single(v => v.DisplayValue == 100m);
             var preview = SmiHardwareSerialization.FromReadValues(model.GetWritePreview());
-            Assert.Equal(100u, preview.Single(e => e.ControlId == 23).SettingValue);
+            Assert.Equal(100u, preview.Single(e => e.ControlId == 27).SettingValue);
             model.WriteChanges();
-            Assert.Equal(100u, model.RefreshValues()[23]);
+            Assert.Equal(100u, model.RefreshValues()[27]);
             Assert.Null(item.ProposedValue);
 
-            model.WriteDirectChange(23, 95);
+            model.WriteDirectChange(27, 95);
             Assert.Equal(95u, item.ActiveBiosValue);
             Assert.Throws<InvalidOperationException>(() => model.WriteDirectChange(999, 1));
             Assert.Contains(model.SmiRecords, r => r.ControlCode == (int)SmiMethodCallType.Write && r.InputData != null && r.SmiPortValue == 178);
@@ -166,14 +166,14 @@ namespace Tests
         {
             var model = IoC.Resolve<IIccControlsModel>();
             var clock = model.ClockItems.Single();
-            Assert.Equal(48u, clock.ControlId);
+            Assert.Equal(1u, clock.ControlId);
             Assert.Equal(100m, clock.CurrentValue);
             Assert.Equal(21, clock.MatchFrequencies.Count());
-            Assert.True(model.Write(48, 101m));
+            Assert.True(model.Write(1, 101m));
             Assert.Equal(101m, model.ClockItems.Single().CurrentValue);
             Assert.Equal(100m, model.ClockItems.Single().BootValue);
-            Assert.False(model.Write(48, 200m));
-            Assert.True(model.Write(48, 100m));
+            Assert.False(model.Write(1, 200m));
+            Assert.True(model.Write(1, 100m));
         }
 
         [Fact]
@@ -181,7 +181,7 @@ namespace Tests
         {
             var model = IoC.Resolve<IXmpProfilesModel>();
             var control = model.XmpProfiles.Single();
-            Assert.Equal(7u, control.Id);
+            Assert.Equal(19u, control.Id);
             Assert.Equal(32m, control.Profile1Value);
             Assert.Equal(30m, control.Profile2Value);
             Assert.Contains("[XMP.2]", model.DumpControls());
@@ -224,18 +224,18 @@ namespace Tests
         public void TunableControlsJoinTheAcpiListWithTheSmiValues()
         {
             var model = IoC.Resolve<ITunableControlsModel>();
-            Assert.Equal(new uint[] { 1, 2, 3, 7, 23, 29, 30, 31, 32, 33, 34 }, model.TunableControls.Select(k => k.Id).ToArray());
-            var voltage = model.TunableControls.Single(k => k.Id == 3);
+            Assert.Equal(new uint[] { 1, 2, 3, 4, 19, 27, 29, 30, 31, 32, 33, 34 }, model.TunableControls.Select(k => k.Id).ToArray());
+            var voltage = model.TunableControls.Single(k => k.Id == 4);
             Assert.True(voltage.IsValid);
             Assert.Equal(1.00m, voltage.ActiveValue);
             Assert.Equal(0u, voltage.ActiveBiosValue);
             Assert.Equal("Continuous", voltage.ValueType);
             Assert.Equal("Discrete", model.TunableControls.Single(k => k.Id == 2).ValueType);
-            Assert.Equal(1.52m, model.FindHardwareValue(3, 52));
-            Assert.Equal(52u, model.FindDataValue(3, 1.52m));
-            Assert.Equal(0u, model.FindDataValue(3, 9m));
+            Assert.Equal(1.52m, model.FindHardwareValue(4, 52));
+            Assert.Equal(52u, model.FindDataValue(4, 1.52m));
+            Assert.Equal(0u, model.FindDataValue(4, 9m));
             Assert.Null(model.GetSupportedValueDictionary(999));
-            Assert.Equal(53, model.GetSupportedValueDictionary(3).Count);
+            Assert.Equal(53, model.GetSupportedValueDictionary(4).Count);
             Assert.Empty(model.TunableControls.Single(k => k.Id == 34).ValidationResults);
             Assert.StartsWith("[BIOS]", model.DumpControls());
             model.PerformSmiRestart();
@@ -279,7 +279,7 @@ namespace Tests
             Assert.Equal(0x3E988086u, reloaded.ReadPciData(PciAddress.DeviceId));
             Assert.Equal(3232u, reloaded.ReadMonitor(0xA1000001));
             uint status;
-            Assert.Equal(11 * 36, reloaded.GetAvailableControls(out status).Length);
+            Assert.Equal(12 * 36, reloaded.GetAvailableControls(out status).Length);
             Assert.Equal(SmiHardwareSerialization.FromReadValues(IoC.Resolve<ISmiHardwareService>().Read()).Count(), SmiHardwareSerialization.FromReadValues(reloaded.Read()).Count());
         }
     }

@@ -3,7 +3,7 @@ namespace BravaRex.XtuApplication
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using BravaRex.Common;
     using BravaRex.HardwareAccessInterfaces;
     using BravaRex.HardwareAccess;

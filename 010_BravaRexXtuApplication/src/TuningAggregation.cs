@@ -8,7 +8,7 @@ namespace BravaRex.XtuApplication
 
     using BravaRex.Common;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// Provides a unified tuning view

@@ -1,6 +1,6 @@
 using BravaRex.Common;
 using BravaRex.HardwareAccessInterfaces;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Linq;
