@@ -75,5 +75,9 @@ namespace BravaRex.Common
     public class HardwareMonitorData
     {
         public uint MonitorId { get; set; }
+
+        public decimal Minimum { get; set; }
+
+        public decimal Maximum { get; set; }
     }
 }

@@ -296,7 +296,7 @@ namespace BravaRex.HardwareAccess
                     try
                     {
                         this.msrAccess.ReadMsr(monitor.Value);
-                        available.Add(new HardwareMonitorData { MonitorId = monitor.Key });
+                        available.Add(new HardwareMonitorData { MonitorId = monitor.Key, Minimum = 0, Maximum = 1 });
                     }
                     catch (Exception e)
                     {

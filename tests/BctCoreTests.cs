@@ -22,6 +22,7 @@ namespace Tests
         {
             var simulationFile = Path.Combine(FileSystemCommon.IntelAppDataDirectory, "system.txt");
             File.Delete(simulationFile);
+            BctCore.SystemSimulation.OverloadSimulator(null);
             new SystemInitialization().Initialize();
             this.WatchdogWithoutSimulation = IoC.Resolve<IWatchdogService>();
             this.ControlsWithoutSimulation = IoC.Resolve<ITunableControlsModel>().TunableControls.Count;

@@ -172,6 +172,12 @@ namespace BravaRex.Core.Client
 			/// </summary>
 			public ControlSetting() { }
 
+			public ControlSetting(string id, string value)
+			{
+				this.Id = uint.Parse(id);
+				this.Value = value;
+			}
+
 			/// <summary>
 			///     Gets or sets the control identifier.
 			/// </summary>

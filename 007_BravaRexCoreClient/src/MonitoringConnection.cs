@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.ServiceModel;
 using BravaRex.Common;
-using XtuMetadata;
+using Intel.Overclocking.SDK.XtuMetadata;
 
 namespace BravaRex.Core.Client
 {

@@ -7,7 +7,7 @@ using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.Xml;
 using BravaRex.Common;
-using XtuMetadata;
+using Intel.Overclocking.SDK.XtuMetadata;
 
 namespace BravaRex.Core.Client
 {

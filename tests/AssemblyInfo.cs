@@ -1,0 +1,4 @@
+using Xunit;
+
+// The container and the simulator are the process's own: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
