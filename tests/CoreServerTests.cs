@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using BravaRex.Common;
@@ -13,11 +14,13 @@ namespace Tests
     /// <summary>
     /// The client connections in direct mode over the core server and the sample system.txt.
     /// </summary>
-    public class CoreServerFixture
+    public class CoreServerFixture : IDisposable
     {
+        private readonly DirectServerConnection connection = new DirectServerConnection();
+
         public CoreServerFixture()
         {
-            var connection = new DirectServerConnection();
+            var connection = this.connection;
             connection.UpdateSimulationFile(BctCoreFixture.SampleFile);
             IoC.RegisterInstance<IDirectServerConnection>(connection);
             this.Tuning.Initialize(true);
@@ -30,6 +33,11 @@ namespace Tests
         public MonitoringConnection Monitoring { get; } = new MonitoringConnection();
 
         public ServiceInfoConnection ServiceInfo { get; } = new ServiceInfoConnection();
+
+        public void Dispose()
+        {
+            this.connection.Stop();
+        }
     }
 
     public class CoreServerTests : IClassFixture<CoreServerFixture>
@@ -161,6 +169,50 @@ namespace Tests
             watchdog.Start(TimeSpan.FromSeconds(60));
             Assert.True(info.IsWatchdogRunning());
             watchdog.Stop();
+        }
+    }
+
+    public class XtuServiceTests
+    {
+        [Fact]
+        public void MonoServiceRunsTheServiceThatHostsTheCoreServer()
+        {
+            // The core server's set-up moves the log to BET.log; the hosts are told of there.
+            var log = Path.Combine(FileSystemCommon.BetLogDataDirectory, "BET.log");
+            long start = File.Exists(log) ? new FileInfo(log).Length : 0;
+            var lockFile = Path.GetTempFileName();
+            File.Delete(lockFile);
+            var service = Process.Start(new ProcessStartInfo("mono-service", "-l:" + lockFile + " XtuService.exe")
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false
+            });
+            service.WaitForExit();
+
+            string hosted = string.Empty;
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(30) && !hosted.Contains("ServiceInfo at"))
+            {
+                Thread.Sleep(200);
+                using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    reader.BaseStream.Seek(start, SeekOrigin.Begin);
+                    hosted = reader.ReadToEnd();
+                }
+            }
+
+            var daemon = File.ReadAllText(lockFile).Trim();
+            Process.Start("kill", daemon).WaitForExit();
+            watch.Restart();
+            while (Directory.Exists("/proc/" + daemon) && watch.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                Thread.Sleep(200);
+            }
+
+            Assert.False(Directory.Exists("/proc/" + daemon), "The service did not stop");
+            Assert.Contains("Hosting Tuning at net.pipe://localhost/ExtremeTuningUtility/Tuning", hosted);
+            Assert.Contains("Hosting Monitoring at net.pipe://localhost/ExtremeTuningUtility/Monitoring", hosted);
+            Assert.Contains("Hosting ServiceInfo at net.pipe://localhost/ExtremeTuningUtility/ServiceInfo", hosted);
         }
     }
 }
