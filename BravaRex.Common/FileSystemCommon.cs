@@ -23,6 +23,19 @@ namespace BravaRex.Common
             get { return Path.Combine(IntelAppDataDirectory, "Bet", "Logs"); }
         }
 
+        /// <summary>
+        /// The folder the programs run from, where the helper programs stand beside them.
+        /// </summary>
+        public static string XtuBinariesDirectory
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        public static string XtuTempDirectory
+        {
+            get { return Path.Combine(Path.GetTempPath(), "Xtu"); }
+        }
+
         public static string XtuLogDataDirectory
         {
             get { return Path.Combine(XtuDataDirectory, "Logs"); }

@@ -48,6 +48,11 @@ namespace BravaRex.Common
             Container.RegisterInstance(type, instance);
         }
 
+        public static bool IsRegistered<T>()
+        {
+            return Container.IsRegistered<T>();
+        }
+
         public static T Resolve<T>()
         {
             return Container.Resolve<T>();

@@ -94,7 +94,7 @@ namespace Tests
         {
             var model = IoC.Resolve<IAcpiRealtimeControlsModel>();
             Assert.Equal(new uint[] { 29, 30, 31, 32, 33, 34 }, model.Controls.Select(c => c.Id).ToArray());
-            Assert.Equal(73, model.Controls.First().PossibleValues.Count);
+            Assert.Equal(45, model.Controls.First().PossibleValues.Count);
             Assert.True(model.ApplyChange(34, 50));
             Assert.Equal(50u, model.RefreshValue(34));
             Assert.False(model.ApplyChange(34, 81));

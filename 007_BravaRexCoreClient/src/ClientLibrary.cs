@@ -266,9 +266,9 @@ namespace BravaRex.Core.Client
 					this.DirectConnect = true;
 					// In direct-connect mode the connection is registered before the graphics
 					// model, so anything resolved afterwards can use it.
-					var connection = new Intel.Overclocking.SDK.DirectServerConnection();
+					var connection = new DirectServerConnection();
 					connection.UpdateSimulationFile(simulationFile);
-					IoC.RegisterInstance<Intel.Overclocking.SDK.IDirectServerConnection>(connection);
+					IoC.RegisterInstance<IDirectServerConnection>(connection);
 				}
 
 				IoC.RegisterSingleton<IIntelGraphicsTuningModel, IntelGraphicsTuningModel>();

@@ -125,7 +125,7 @@ namespace BravaRex.Core.Client
             // Watchdog 
             try
             {
-                ServiceInfoConnection conn = IoC.Resolve<IClientLibrary>().ServiceInfo;
+                ServiceInfoConnection conn = (ServiceInfoConnection)IoC.Resolve<IClientLibrary>().ServiceInfo;
 
                 string wdtPresent = string.Empty;
                 if (conn.TryLookupItem("WatchdogPresent", out wdtPresent))
@@ -317,15 +317,24 @@ namespace BravaRex.Core.Client
         }
 
         /// <summary>
-        /// Returns null and logs when the class has no instances; count always holds the real
-        /// instance count.
+        /// Returns null and logs when the class has no instances (or the host has no WMI); count
+        /// always holds the real instance count.
         /// </summary>
         private static ManagementObjectCollection GetSystemInfoClass(string wmiClass, out int count)
         {
             using (var searcher = new ManagementObjectSearcher($"SELECT * FROM {wmiClass}"))
             {
-                var collection = searcher.Get();
-                count = collection.Count;
+                ManagementObjectCollection collection = null;
+                try
+                {
+                    collection = searcher.Get();
+                    count = collection.Count;
+                }
+                catch (NotImplementedException)
+                {
+                    // WMI is Windows's: where the host has none, the class has no instances.
+                    count = 0;
+                }
 
                 if (count > 0)
                 {

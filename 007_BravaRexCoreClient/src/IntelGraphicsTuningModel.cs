@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using System.Runtime.InteropServices;
 using PerfTuneCommon;
+using BravaRex.Common;
 
 namespace BravaRex.Core.Client
 {

@@ -13,7 +13,7 @@ namespace BravaRex.Core.Client
     /// </summary>
     [SuppressMessage("Microsoft.Design", "CA1001:TypesThatOwnDisposableFieldsShouldBeDisposable",
         Justification = "Dispose SCA rule is being ignored")]
-    public class MonitoringConnection
+    public class MonitoringConnection : Intel.Overclocking.SDK.Monitoring.IMonitoringLibrary
     {
         private List<ClientMonitor> availableMonitors = new List<ClientMonitor>();
         private MonitorMetadataManager monitorMetadata;
@@ -42,6 +42,11 @@ namespace BravaRex.Core.Client
         /// Metadata is loaded before connecting because CreateClientMonitor reads it for every id.
         /// If no connection is made, the monitor list stays empty.
         /// </summary>
+        public void Initialize()
+        {
+            this.Initialize(IoC.IsRegistered<IDirectServerConnection>());
+        }
+
         public void Initialize(bool directConnect)
         {
             monitorMetadata = new MonitorMetadataManager();

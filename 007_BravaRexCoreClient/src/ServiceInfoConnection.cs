@@ -1,7 +1,9 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.ServiceModel;
+using System.Collections.Generic;
 using BravaRex.Common;
+using Intel.Overclocking.SDK.ServiceInfo;
 
 namespace BravaRex.Core.Client
 {
@@ -11,7 +13,7 @@ namespace BravaRex.Core.Client
     /// </summary>
     [SuppressMessage("Microsoft.Design", "CA1001:TypesThatOwnDisposableFieldsShouldBeDisposable",
         Justification = "No")]
-    public class ServiceInfoConnection
+    public class ServiceInfoConnection : IServiceInfoLibrary, ISystemInfo, IProcessorInfo
     {
         private IXtuServiceInfo systemInfoConnection;
         private ChannelFactory<IXtuServiceInfo> systemInfoChannelFactory;
@@ -21,6 +23,44 @@ namespace BravaRex.Core.Client
         /// Calling this again replaces the connection. If no connection is made, the lookups and
         /// IsWatchdogRunning return false rather than throwing.
         /// </summary>
+        public ISystemInfo ServiceInfo => this;
+
+        public IProcessorInfo Processor => this;
+
+        public void Initialize()
+        {
+            this.Initialize(IoC.IsRegistered<IDirectServerConnection>());
+        }
+
+        public List<ClientSystemInfoItem> GetAvailableSystemInfo()
+        {
+            return ClientSystemInfo.GetAvailableSystemInfo();
+        }
+
+        public bool IsIntegratedGraphicsPresent()
+        {
+            string value;
+            return this.TryLookupItem("IsIntegratedGraphicsPresent", out value) && bool.Parse(value);
+        }
+
+        public bool IsSystemUnlocked()
+        {
+            string value;
+            return this.TryLookupItem("IsUnlockedPart", out value) && bool.Parse(value);
+        }
+
+        public string ProcessorFamily()
+        {
+            string value;
+            return this.TryLookupItem("ProcessorFamily", out value) ? value : null;
+        }
+
+        public uint GetLogicalCpuCoreCount()
+        {
+            int value;
+            return this.TryLookupIntItem("NumLogicalCpuCores", out value) ? (uint)value : 0;
+        }
+
         public void Initialize(bool directConnect)
         {
             if (directConnect)

@@ -1,6 +1,7 @@
 namespace BravaRex.Core.Client
 {
     using System.Collections.Generic;
+    using System.Linq;
     using System.Diagnostics.CodeAnalysis;
 
     /// <summary>
@@ -52,6 +53,14 @@ namespace BravaRex.Core.Client
         {
             get;
             set;
+        }
+
+        /// <summary>
+        /// The highest supported value (the active value where none is listed).
+        /// </summary>
+        public decimal GetMaxPossibleValue()
+        {
+            return this.SupportedValues != null && this.SupportedValues.Count > 0 ? this.SupportedValues.Max() : this.ActiveValue;
         }
 
         public bool ReadOnly

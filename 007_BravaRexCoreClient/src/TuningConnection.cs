@@ -15,7 +15,7 @@ namespace BravaRex.Core.Client
     /// Wraps IXtuTuning either in-process or over a named pipe. Initialize must run first, because
     /// the tuning field is null until then. Dispose releases only the channel factory.
     /// </summary>
-    public class TuningConnection : IDisposable
+    public class TuningConnection : Intel.Overclocking.SDK.Tuning.ITuningLibrary, IDisposable
     {
         /// <summary>
         /// A fixed id, so every generated default profile carries the same Guid.
@@ -287,6 +287,21 @@ namespace BravaRex.Core.Client
         /// <summary>
         /// Performs the initialization of the connection.
         /// </summary>
+        /// <summary>
+        /// Connects directly where the client library has registered the direct connection, else to the service.
+        /// </summary>
+        public void Initialize()
+        {
+            this.Initialize(IoC.IsRegistered<IDirectServerConnection>());
+        }
+
+        public bool Tune(uint id, decimal value, out bool ocReset)
+        {
+            List<ClientTuningProposalResult> delta;
+            return this.ProposeChange(new List<ClientTuningProposal> { new ClientTuningProposal { Id = id, Value = value } }, out delta, out ocReset)
+                && this.ApplyChanges(false);
+        }
+
         public void Initialize(bool directConnect)
         {
             // Metadata must be loaded before any control is built, because CreateClientControl

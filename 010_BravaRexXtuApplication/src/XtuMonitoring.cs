@@ -94,7 +94,7 @@ namespace BravaRex.XtuApplication
             {
                 monitorRunning = true;
                 // The flag is set before the thread starts so the Run loop does not exit at once.
-                runThread = new Thread(() => Run());
+                runThread = new Thread(() => Run()) { IsBackground = true };
 
                 Log.LogInformation("Attempting to start monitoring");
 

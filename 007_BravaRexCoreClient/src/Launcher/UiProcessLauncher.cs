@@ -6,13 +6,18 @@ using BravaRex.Common;
 
 namespace BravaRex.Core.Client.Launcher
 {
-    public class UiProcessLauncher : IProcessLauncher
+    public class UiProcessLauncher : IProcessLauncher, Intel.Overclocking.SDK.ProcessLauncher.IProcessLibrary
     {
         public const string UiLauncherBindingUri = "net.pipe://localhost/XtuUiLauncher/Launcher";
 
         /// <summary>
         /// This overload always asks for the window to be suppressed.
         /// </summary>
+        public Process LaunchProcess(string path, string args)
+        {
+            return this.LaunchProcessAsUser(path, args);
+        }
+
         public Process LaunchProcessAsUser(string path, string args)
         {
             return this.LaunchProcessAsUser(path, args, true);
