@@ -12,31 +12,28 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The client connections in direct mode over the core server and the sample system.txt.
+    /// The client library in direct mode over the core server and the sample system.txt.
     /// </summary>
     public class CoreServerFixture : IDisposable
     {
-        private readonly DirectServerConnection connection = new DirectServerConnection();
-
         public CoreServerFixture()
         {
-            var connection = this.connection;
-            connection.UpdateSimulationFile(BctCoreFixture.SampleFile);
-            IoC.RegisterInstance<IDirectServerConnection>(connection);
-            this.Tuning.Initialize(true);
-            this.Monitoring.Initialize(true);
-            this.ServiceInfo.Initialize(true);
+            IoC.RegisterInstance<IClientLibrary>(this.Client);
+            this.Client.Initialize(true, BctCoreFixture.SampleFile);
         }
 
-        public TuningConnection Tuning { get; } = new TuningConnection();
+        public ClientLibrary Client { get; } = new ClientLibrary();
 
-        public MonitoringConnection Monitoring { get; } = new MonitoringConnection();
+        public TuningConnection Tuning => (TuningConnection)this.Client.Tuning;
 
-        public ServiceInfoConnection ServiceInfo { get; } = new ServiceInfoConnection();
+        public MonitoringConnection Monitoring => (MonitoringConnection)this.Client.Monitoring;
+
+        public ServiceInfoConnection ServiceInfo => (ServiceInfoConnection)this.Client.ServiceInfo;
 
         public void Dispose()
         {
-            this.connection.Stop();
+            this.Client.Close();
+            IoC.Resolve<IDirectServerConnection>().Stop();
         }
     }
 
@@ -169,6 +166,25 @@ namespace Tests
             watchdog.Start(TimeSpan.FromSeconds(60));
             Assert.True(info.IsWatchdogRunning());
             watchdog.Stop();
+        }
+
+        [Fact]
+        public void ClientLibraryListsTheSystemAndItsHardware()
+        {
+            var client = this.fixture.Client;
+            Assert.True(client.DirectConnect);
+            Assert.Equal("CoffeeLake", client.ServiceInfo.Processor.ProcessorFamily());
+            Assert.True(client.ServiceInfo.Processor.IsSystemUnlocked());
+            Assert.Equal(12u, client.ServiceInfo.Processor.GetLogicalCpuCoreCount());
+
+            var info = client.GetAvailableSystemInfo();
+            Assert.Equal("6", info.Single(i => i.Id == "PhysicalCpuCores").Value);
+            Assert.Equal("Unlimited", info.Single(i => i.Id == "OverclockableTurboBins").Value);
+
+            var hardware = client.GetHardware();
+            Assert.Equal("CoffeeLake", hardware.Single(h => h.Id == "ProcessorFamily").Value);
+            Assert.DoesNotContain(hardware, h => h.Name == "XTU Session Id");
+            Assert.Contains(info, i => i.Name == "XTU Session Id");
         }
     }
 
