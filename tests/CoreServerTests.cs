@@ -37,7 +37,13 @@ namespace Tests
         }
     }
 
-    public class CoreServerTests : IClassFixture<CoreServerFixture>
+    [CollectionDefinition("Client")]
+    public class ClientCollection : ICollectionFixture<CoreServerFixture>
+    {
+    }
+
+    [Collection("Client")]
+    public class CoreServerTests
     {
         private const uint OneCoreRatio = 29;
         private const uint MaximumTurboFrequency = 0xD0000002;

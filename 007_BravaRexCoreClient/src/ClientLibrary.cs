@@ -272,6 +272,9 @@ namespace BravaRex.Core.Client
 				}
 
 				IoC.RegisterSingleton<IIntelGraphicsTuningModel, IntelGraphicsTuningModel>();
+				IoC.RegisterSingleton<IRegistryAbstraction, RegistryAbstraction>();
+				IoC.RegisterSingleton<XtuCoreClient.IUiPlatformDetect, XtuCoreClient.UiPlatformDetect>();
+				IoC.RegisterSingleton<Intel.Overclocking.SDK.ProcessLauncher.IProcessLibrary, BravaRex.Core.Client.Launcher.UiProcessLauncher>();
 			}
 		}
 

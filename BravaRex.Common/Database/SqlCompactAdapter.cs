@@ -92,27 +92,21 @@ namespace BravaRex.Common.Database
             }
         }
 
+        /// <summary>
+        /// Inserts the item, or each item of a collection, as a row.
+        /// </summary>
         public void Insert<T>(T item, string table)
         {
-            this.Insert(new[] { item }, table);
-        }
-
-        public void Insert<T>(IEnumerable<T> items, string table)
-        {
-            this.EnsureTable<T>(table);
-            var columns = Columns<T>();
-            var sql = "INSERT INTO " + Quote(table) + " (" + string.Join(", ", columns.Select(c => Quote(c.Name))) + ") VALUES (" + string.Join(", ", columns.Select((c, i) => "@p" + i)) + ")";
-            using (var transaction = this.connection.BeginTransaction())
+            var items = item as System.Collections.IEnumerable;
+            if (items != null && !(item is string))
             {
-                foreach (var item in items)
-                {
-                    using (var command = this.Command(sql, columns.Select(c => c.GetValue(item, null)).ToArray()))
-                    {
-                        command.ExecuteNonQuery();
-                    }
-                }
-
-                transaction.Commit();
+                var elementType = typeof(T).GetInterfaces().Concat(new[] { typeof(T) })
+                    .First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>)).GetGenericArguments()[0];
+                this.InsertRows(elementType, items.Cast<object>(), table);
+            }
+            else
+            {
+                this.InsertRows(typeof(T), new object[] { item }, table);
             }
         }
 
@@ -143,7 +137,7 @@ namespace BravaRex.Common.Database
             this.Execute("DELETE FROM " + Quote(table));
             if (items != null)
             {
-                this.Insert(items, table);
+                this.InsertRows(typeof(T), items.Cast<object>(), table);
             }
         }
 
@@ -189,9 +183,33 @@ namespace BravaRex.Common.Database
             this.connection.Dispose();
         }
 
+        private void InsertRows(Type type, IEnumerable<object> items, string table)
+        {
+            this.EnsureTable(type, table);
+            var columns = Columns(type);
+            var sql = "INSERT INTO " + Quote(table) + " (" + string.Join(", ", columns.Select(c => Quote(c.Name))) + ") VALUES (" + string.Join(", ", columns.Select((c, i) => "@p" + i)) + ")";
+            using (var transaction = this.connection.BeginTransaction())
+            {
+                foreach (var item in items)
+                {
+                    using (var command = this.Command(sql, columns.Select(c => c.GetValue(item, null)).ToArray()))
+                    {
+                        command.ExecuteNonQuery();
+                    }
+                }
+
+                transaction.Commit();
+            }
+        }
+
         private static PropertyInfo[] Columns<T>()
         {
-            return typeof(T).GetProperties(BindingFlags.Public | BindingFlags.Instance)
+            return Columns(typeof(T));
+        }
+
+        private static PropertyInfo[] Columns(Type type)
+        {
+            return type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
                 .Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0 && IsStorable(p.PropertyType))
                 .ToArray();
         }
@@ -261,7 +279,12 @@ namespace BravaRex.Common.Database
 
         private void EnsureTable<T>(string table)
         {
-            this.Execute("CREATE TABLE IF NOT EXISTS " + Quote(table) + " (" + string.Join(", ", Columns<T>().Select(c => Quote(c.Name) + " " + ColumnType(c.PropertyType))) + ")");
+            this.EnsureTable(typeof(T), table);
+        }
+
+        private void EnsureTable(Type type, string table)
+        {
+            this.Execute("CREATE TABLE IF NOT EXISTS " + Quote(table) + " (" + string.Join(", ", Columns(type).Select(c => Quote(c.Name) + " " + ColumnType(c.PropertyType))) + ")");
         }
 
         private List<string> Tables()
