@@ -31,9 +31,12 @@ namespace BravaRex.Common
             get { return AppDomain.CurrentDomain.BaseDirectory; }
         }
 
+        /// <summary>
+        /// The folder for the programs' scratch files; it is made when it is missing.
+        /// </summary>
         public static string XtuTempDirectory
         {
-            get { return Path.Combine(Path.GetTempPath(), "Xtu"); }
+            get { return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "Xtu")).FullName; }
         }
 
         public static string XtuLogDataDirectory

@@ -46,7 +46,7 @@ namespace BravaRex.Core.Client
             // ES_CONTINUOUS keeps the system-required flag in force until the next call from this
             // thread, rather than just resetting the idle timer once. Because the state belongs to
             // the calling thread, RestoreSleep has to run on the same thread to undo it.
-            SetThreadExecutionState(EXECUTION_STATE.ES_SYSTEM_REQUIRED | EXECUTION_STATE.ES_CONTINUOUS);
+            SetState(EXECUTION_STATE.ES_SYSTEM_REQUIRED | EXECUTION_STATE.ES_CONTINUOUS);
         }
 
         /// <summary>
@@ -57,7 +57,23 @@ namespace BravaRex.Core.Client
             Log.LogInformation("Re-enabling the system sleep time-out.");
             // Passing ES_CONTINUOUS on its own clears any continuous flags set earlier by this
             // thread, which hands the idle sleep timer back to Windows.
-            SetThreadExecutionState(EXECUTION_STATE.ES_CONTINUOUS);
+            SetState(EXECUTION_STATE.ES_CONTINUOUS);
+        }
+
+        /// <summary>
+        /// The sleep time-out is Windows's: where the host has no SetThreadExecutionState, there is
+        /// no time-out to change.
+        /// </summary>
+        private static void SetState(EXECUTION_STATE state)
+        {
+            try
+            {
+                SetThreadExecutionState(state);
+            }
+            catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
+            {
+                Log.LogWarning("The system sleep time-out cannot be changed here: " + e.Message);
+            }
         }
 
         /// <summary>

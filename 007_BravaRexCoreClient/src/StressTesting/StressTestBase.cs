@@ -175,10 +175,12 @@ namespace BravaRex.Core.Client.StressTesting
             }
 
             // The flag is set after the kill so the loop sees either the exited process or the
-            // flag, and ends. Join blocks until RunThread's finally block has run. It throws if
-            // Start was never called, because testThread is still null then.
+            // flag, and ends. Join blocks until RunThread's finally block has run, and the test
+            // is then reported cancelled. It throws if Start was never called, because testThread
+            // is still null then.
             this.cancelled = true;
             this.testThread.Join();
+            this.TestState = StressTestState.Cancelled;
         }
 
         /// <summary>
