@@ -29,7 +29,7 @@ namespace BravaRex.Common
     {
         private static readonly List<ControlValidationResult> Results = new List<ControlValidationResult>();
 
-        public static IEnumerable<ControlValidationResult> ValidationResults
+        public static List<ControlValidationResult> ValidationResults
         {
             get
             {

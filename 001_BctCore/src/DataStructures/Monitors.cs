@@ -24,6 +24,11 @@ namespace BctCore.DataStructures
         /// Represents thermal values, in Celsius.
         /// </summary>
         Thermal,
+
+        /// <summary>
+        /// A cooling device's monitor.
+        /// </summary>
+        Cooling,
     }
 
     /// <summary>

@@ -19,6 +19,11 @@ namespace BctCore.DataStructures
         /// An error message indicating some issue that requires the user to take action.
         /// </summary>
         Error,
+
+        /// <summary>
+        /// A message to draw attention to, that is neither a warning nor an error.
+        /// </summary>
+        Yellow,
     }
 
     /// <summary>

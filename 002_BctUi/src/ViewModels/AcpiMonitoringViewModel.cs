@@ -6,7 +6,7 @@ namespace BctUi.ViewModels
     using BctCore.DataStructures;
     using BctCore.Interfaces;
     using BravaRex.Common;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     public class AcpiMonitoringViewModel : ViewModelBase<AcpiMonitoringViewModel>
     {
