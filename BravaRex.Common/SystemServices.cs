@@ -105,26 +105,24 @@ namespace BravaRex.Common
     }
 
     /// <summary>
-    /// The IOC BIOS driver that the MSR, SMI, MCHBAR, OC mailbox and PCI services read through;
-    /// valid when its device opens.
+    /// A driver reached through its device; valid when the device opens.
     /// </summary>
-    public sealed class MsrDriverWrapper : IDriverWrapper, IDisposable
+    public abstract class DeviceDriverWrapper : IDriverWrapper, IDisposable
     {
-        private const string DevicePath = @"\\.\IOCBIOS";
         private const uint GenericReadWrite = 0xC0000000;
         private const uint OpenExisting = 3;
 
         private readonly SafeFileHandle device;
 
-        public MsrDriverWrapper()
+        protected DeviceDriverWrapper(string devicePath)
         {
             try
             {
-                this.device = CreateFile(DevicePath, GenericReadWrite, 0, IntPtr.Zero, OpenExisting, 0, IntPtr.Zero);
+                this.device = CreateFile(devicePath, GenericReadWrite, 0, IntPtr.Zero, OpenExisting, 0, IntPtr.Zero);
             }
             catch (Exception e)
             {
-                Log.LogError(e + "Could not open the IOC BIOS driver");
+                Log.LogError(e + "Could not open the driver at " + devicePath);
             }
         }
 
@@ -137,6 +135,39 @@ namespace BravaRex.Common
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern SafeFileHandle CreateFile(string fileName, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
+    }
+
+    /// <summary>
+    /// The IOC BIOS driver that the MSR, SMI, MCHBAR, OC mailbox and PCI services read through.
+    /// </summary>
+    public sealed class MsrDriverWrapper : DeviceDriverWrapper
+    {
+        public MsrDriverWrapper()
+            : base(@"\\.\IOCBIOS")
+        {
+        }
+    }
+
+    /// <summary>
+    /// The ACPI driver that runs the BIOS's tuning methods; the service hosts it for the UI.
+    /// </summary>
+    public sealed class AcpiDriverWrapper : DeviceDriverWrapper
+    {
+        public AcpiDriverWrapper()
+            : base(@"\\.\IOCACPI")
+        {
+        }
+    }
+
+    /// <summary>
+    /// The chipset watchdog timer's driver; the service hosts it for the UI.
+    /// </summary>
+    public sealed class WatchdogDriverWrapper : DeviceDriverWrapper
+    {
+        public WatchdogDriverWrapper()
+            : base(@"\\.\ICCWDT")
+        {
+        }
     }
 
     public interface INativeMethodsWrapper
