@@ -279,11 +279,11 @@ namespace BravaRex.HardwareAccess
             { 23, MsrFieldId.CURRENT_LIMIT_STATUS }
         };
 
-        private readonly MsrAccess msrAccess;
+        private readonly IMsrAccess msrAccess;
 
-        public MsrMonitorAccess(IMsrService msrService)
+        public MsrMonitorAccess(IMsrAccess msrAccess)
         {
-            this.msrAccess = new MsrAccess(msrService);
+            this.msrAccess = msrAccess;
         }
 
         public IEnumerable<HardwareMonitorData> AvailableMonitors

@@ -30,28 +30,20 @@ namespace BravaRex.HardwareServices
         public byte[] Read()
         {
             var record = new SmiMethodCallRecord { MethodCall = SmiMethodCallType.Read };
-            try
-            {
-                record.DataValue = this.service.Read();
-                return record.DataValue;
-            }
-            catch (Exception e)
-            {
-                record.ExceptionThrown = e;
-                throw;
-            }
-            finally
-            {
-                this.Add(record);
-            }
+            this.Record(record, () => record.DataValue = this.service.Read());
+            return record.DataValue;
         }
 
         public void Write(byte[] data)
         {
-            var record = new SmiMethodCallRecord { MethodCall = SmiMethodCallType.Write, DataValue = data };
+            this.Record(new SmiMethodCallRecord { MethodCall = SmiMethodCallType.Write, DataValue = data }, () => this.service.Write(data));
+        }
+
+        private void Record(SmiMethodCallRecord record, Action call)
+        {
             try
             {
-                this.service.Write(data);
+                call();
             }
             catch (Exception e)
             {
@@ -60,15 +52,10 @@ namespace BravaRex.HardwareServices
             }
             finally
             {
-                this.Add(record);
-            }
-        }
-
-        private void Add(SmiMethodCallRecord record)
-        {
-            lock (this.records)
-            {
-                this.records.Add(record);
+                lock (this.records)
+                {
+                    this.records.Add(record);
+                }
             }
         }
     }
