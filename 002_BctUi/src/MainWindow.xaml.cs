@@ -33,8 +33,8 @@ namespace BctUi
         private void ListBox_SelectionChanged(
             object sender, SelectionChangedEventArgs e)
         {
-            // Only a TabControl sender is acted on; any other sender is ignored.
-            TabControl		tc = sender as TabControl;
+            // The navigation list's selected index picks the view; any other sender is ignored.
+            ListBox		tc = sender as ListBox;
             if (null != tc) {
                 this.viewModel.NavigateToIndex(tc.SelectedIndex);
             }

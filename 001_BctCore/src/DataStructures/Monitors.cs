@@ -26,9 +26,9 @@ namespace BctCore.DataStructures
         Thermal,
 
         /// <summary>
-        /// A cooling device's monitor.
+        /// A cooling device's monitor: the same value as Fan.
         /// </summary>
-        Cooling,
+        Cooling = Fan,
     }
 
     /// <summary>

@@ -7,19 +7,12 @@ namespace BctUi.ViewModels
     using BravaRex.Common;
 
     /// <summary>
-    /// The integrated clock controller's clocks, and writes of their frequencies.
+    /// The integrated clock controller's clocks.
     /// </summary>
     public class IccControlViewModel : ViewModelBase<IccControlViewModel>
     {
         private readonly IIccControlsModel model = IoC.Resolve<IIccControlsModel>();
 
         public List<IccClockItem> ClockItems => this.model.ClockItems.ToList();
-
-        public bool Write(uint controlId, decimal value)
-        {
-            bool written = this.model.Write(controlId, value);
-            this.NotifyPropertyChanged(p => p.ClockItems);
-            return written;
-        }
     }
 }

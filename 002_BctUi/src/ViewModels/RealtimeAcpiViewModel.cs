@@ -2,6 +2,7 @@ namespace BctUi.ViewModels
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using BctCore.DataStructures;
     using BctCore.Interfaces;
     using BravaRex.Common;
@@ -13,7 +14,7 @@ namespace BctUi.ViewModels
     {
         private readonly IAcpiRealtimeControlsModel model = IoC.Resolve<IAcpiRealtimeControlsModel>();
 
-        public List<AcpiRealtimeControl> Controls => this.model.Controls;
+        public List<AcpiRealtimeControl> Controls => this.model.Controls.ToList();
 
         public void Initialize()
         {

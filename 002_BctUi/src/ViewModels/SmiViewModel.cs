@@ -1,6 +1,7 @@
 namespace BctUi.ViewModels
 {
     using System.Collections.Generic;
+    using System.Linq;
     using BctCore.DataStructures;
     using BctCore.Interfaces;
     using BravaRex.Common;
@@ -12,7 +13,7 @@ namespace BctUi.ViewModels
     {
         private readonly ISmiModel model = IoC.Resolve<ISmiModel>();
 
-        public List<SmiItem> SmiItems => this.model.SmiItems;
+        public List<SmiItem> SmiItems => this.model.SmiItems.ToList();
 
         public void WriteRawChange(uint id, uint value)
         {

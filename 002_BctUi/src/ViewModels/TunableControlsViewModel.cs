@@ -4,6 +4,7 @@ namespace BctUi.ViewModels
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Windows;
     using BctCore.Interfaces;
     using BravaRex.Common;
 
@@ -27,6 +28,7 @@ namespace BctUi.ViewModels
         public void Initialize()
         {
             this.model = IoC.Resolve<ITunableControlsModel>();
+            var realtime = IoC.Resolve<IAcpiRealtimeControlsModel>();
             this.Controls = this.model.TunableControls.Select(knob =>
             {
                 var control = new TunableControlViewModel
@@ -46,10 +48,24 @@ namespace BctUi.ViewModels
                     MaxDisplayValue = knob.MaxDisplayValue,
                     ValueCount = knob.ValueCount,
                     ValidationResults = knob.ValidationResults,
+                    ActiveDisplay = knob.ActiveValue.ToString(),
+                    DefaultDisplay = knob.DefaultValue.ToString(),
+                    Description = string.Format("{0} control, {1} to {2}", knob.ValueType, knob.MinDisplayValue, knob.MaxDisplayValue),
+                    FlagsDisplay = BctCore.HexHelper.CreateHexDisplay(knob.Flags),
+                    IsApplyVisible = Visibility.Collapsed,
                     SupportedValues = (knob.SupportedValues ?? Enumerable.Empty<decimal>()).Select(v => new PossibleValue { Display = v.ToString(), Value = v }).ToList()
                 };
                 control.ActiveIndex = control.SupportedValues.FindIndex(v => v.Value == knob.ActiveValue);
                 control.OnDisplayControl += c => this.OnDisplayControlModal?.Invoke(c);
+                var runTime = realtime.Controls.FirstOrDefault(c => c.Id == knob.Id);
+                if (runTime != null)
+                {
+                    control.RealtimeValue = runTime.ActiveValue;
+                    control.RealtimeIndex = control.SupportedValues.FindIndex(v => v.Value == runTime.ActiveValue);
+                    control.IsApplyVisible = Visibility.Visible;
+                    control.OnRealtimeValueApply += realtime.ApplyChange;
+                }
+
                 return control;
             }).ToList();
             this.NotifyPropertyChanged(p => p.Controls);
