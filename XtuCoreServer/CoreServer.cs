@@ -49,7 +49,11 @@ namespace BravaRex.Core.Service
 
         public void Stop()
         {
-            this.monitoring.Stop();
+            if (this.monitoring.IsRunning)
+            {
+                this.monitoring.Stop();
+            }
+
             this.systemInitialization.Dispose();
         }
     }

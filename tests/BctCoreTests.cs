@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BctCore.DataStructures;
 using BctCore.Interfaces;
 using BctCore.Models;
@@ -87,6 +88,14 @@ namespace Tests
             Assert.Equal("/graphics/base_checkmark_32.png", gaci.ImagePath);
             Assert.Equal(12 * 36, gaci.OutputLength);
             Assert.Contains(model.AcpiRecordList, r => r.MethodName == AcpiMethodCallType.GDSV.ToString() && r.Input == "2");
+
+            // A read that answers a failing status, with no exception, is shown as a failure.
+            Assert.Throws<InvalidOperationException>(() => IoC.Resolve<IAcpiRealtimeControlsModel>().RefreshValue(4));
+            model = new AcpiRecordsModel();
+            model.Initialize();
+            var failed = model.AcpiRecordList.Last(r => r.MethodName == AcpiMethodCallType.Read.ToString() && r.Input == "4");
+            Assert.NotEqual(0, failed.StatusCode);
+            Assert.Equal("/graphics/error.png", failed.ImagePath);
         }
 
         [Fact]
@@ -119,19 +128,19 @@ namespace Tests
         public void SmiProposesAndWritesTheSettingsBlock()
         {
             var model = IoC.Resolve<ISmiModel>();
-            var item = model.SmiItems.Single(i => i.Id == 27);
-            Assert.Equal(95u, item.ActiveBiosValue);
-            Assert.Equal(95m, item.ActiveDisplayValue);
+            var item = model.SmiItems.Single(i => i.Id == 19);
+            Assert.Equal(24u, item.ActiveBiosValue);
+            Assert.Equal(24m, item.ActiveDisplayValue);
 
-            item.ProposedValue = item.SupportedValues.Single(v => v.DisplayValue == 100m);
+            item.ProposedValue = item.SupportedValues.Single(v => v.DisplayValue == 30m);
             var preview = SmiHardwareSerialization.FromReadValues(model.GetWritePreview());
-            Assert.Equal(100u, preview.Single(e => e.ControlId == 27).SettingValue);
+            Assert.Equal(30u, preview.Single(e => e.ControlId == 19).SettingValue);
             model.WriteChanges();
-            Assert.Equal(100u, model.RefreshValues()[27]);
+            Assert.Equal(30u, model.RefreshValues()[19]);
             Assert.Null(item.ProposedValue);
 
-            model.WriteDirectChange(27, 95);
-            Assert.Equal(95u, item.ActiveBiosValue);
+            model.WriteDirectChange(19, 24);
+            Assert.Equal(24u, item.ActiveBiosValue);
             Assert.Throws<InvalidOperationException>(() => model.WriteDirectChange(999, 1));
             Assert.Contains(model.SmiRecords, r => r.ControlCode == (int)SmiMethodCallType.Write && r.InputData != null && r.SmiPortValue == 178);
         }
@@ -186,6 +195,13 @@ namespace Tests
             Assert.Equal(32m, control.Profile1Value);
             Assert.Equal(30m, control.Profile2Value);
             Assert.Contains("[XMP.2]", model.DumpControls());
+
+            // A BIOS without XMP profiles dumps them as empty.
+            var withoutXmp = new BasicSystemSimulator();
+            Assert.True(withoutXmp.Load(Regex.Replace(File.ReadAllText(BctCoreFixture.SampleFile), @"\[XMP\.\d\][^@]*@", string.Empty)));
+            var empty = new XmpProfilesModel(new XmpDataAccess(withoutXmp));
+            Assert.Empty(empty.XmpProfiles);
+            Assert.Contains("[XMP.2]", empty.DumpControls());
         }
 
         [Fact]

@@ -101,12 +101,19 @@ namespace Tests
         }
 
         [Fact]
-        public void TurboFollowsSpeedStepWhenItIsDisabled()
+        public void DependentControlsFollowTheirResolvers()
         {
             var delta = this.Propose((uint)TuningControlId.EistControl, 0);
             var turbo = delta.Single(d => d.Id == (uint)TuningControlId.CoreTurboBoostEnable);
             Assert.Equal(0m, turbo.Value);
             Assert.False(turbo.Enabled);
+
+            // The package TDP control is the on/off lock of the package power limits: while it is
+            // locked (1), it can be proposed off.
+            var tdp = this.Control((uint)TuningControlId.SandybridgePackageTdp);
+            Assert.Equal(1m, tdp.ActiveValue);
+            Assert.Equal("Discrete", tdp.ControlType);
+            Assert.Contains(this.Propose(tdp.Id, 0), d => d.Id == tdp.Id && d.Value == 0);
         }
 
         [Fact]
@@ -183,7 +190,8 @@ namespace Tests
             Assert.True(client.ServiceInfo.Processor.IsSystemUnlocked());
             Assert.Equal(12u, client.ServiceInfo.Processor.GetLogicalCpuCoreCount());
 
-            var info = client.GetAvailableSystemInfo();
+            // Asked first, before the service information library has been read.
+            var info = new ClientLibrary().GetAvailableSystemInfo();
             Assert.Equal("6", info.Single(i => i.Id == "PhysicalCpuCores").Value);
             Assert.Equal("Unlimited", info.Single(i => i.Id == "OverclockableTurboBins").Value);
 

@@ -54,9 +54,9 @@ namespace Tests
             Assert.Equal(2, new ClientStressTesting(false, this.fixture.Client, new IntelGraphicsTuningModel(), IoC.Resolve<IProcessLibrary>()).AvailableTests.Count);
 
             // The launcher service is reached over its pipe, which Mono cannot connect: no process
-            // starts, and the test ends as its code ends a test whose process is gone.
+            // starts, and a test that could not run fails.
             Assert.True(stress.StartTest(StressTestType.CpuTest, TimeSpan.FromSeconds(5), true, true));
-            Assert.Equal(StressTestState.Completed, WaitWhileRunning(() => stress.CurrentStatus.TestState, 10));
+            Assert.Equal(StressTestState.Failed, WaitWhileRunning(() => stress.CurrentStatus.TestState, 10));
             stress.CancelTest();
         }
 
@@ -109,7 +109,9 @@ namespace Tests
             File.WriteAllText(script, string.Join("\n",
                 "using BravaRex.Common; using BravaRex.Core.Client;",
                 "var lib = new ClientLibrary(); IoC.RegisterInstance<IClientLibrary>(lib); lib.Initialize(true, \"system.txt\");",
-                "var tuning = lib.Tuning; var stress = lib.StressTesting; print(stress.GetType().Name);",
+                "var stress = lib.StressTesting; print(stress.GetType().Name);",
+                "stress.StartTest(StressTestType.CpuTest, System.TimeSpan.FromSeconds(1), false, false);",
+                "System.Threading.Thread.Sleep(2000); print(stress.CurrentStatus.TestState);",
                 "stress.StartTest(StressTestType.CpuTest, System.TimeSpan.FromSeconds(60), false, false);",
                 "System.Threading.Thread.Sleep(20000); print(\"survived\");"));
             try
@@ -123,6 +125,7 @@ namespace Tests
                 var output = child.StandardOutput.ReadToEnd();
                 child.WaitForExit();
                 Assert.Contains("StressTestSimulator", output);
+                Assert.Contains("Completed", output);
                 Assert.DoesNotContain("survived", output);
                 Assert.NotEqual(0, child.ExitCode);
             }

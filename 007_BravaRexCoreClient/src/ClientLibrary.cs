@@ -147,7 +147,7 @@ namespace BravaRex.Core.Client
 						else
 						{
 							// Simulation
-							this.stressTesting = new Simulation.StressTestSimulator(simulation, this.tuningConnection);
+							this.stressTesting = new Simulation.StressTestSimulator(simulation, this.Tuning);
 						}
 					}
 
@@ -200,7 +200,7 @@ namespace BravaRex.Core.Client
 		/// </returns>
 		public List<ClientSystemInfoItem> GetAvailableSystemInfo()
 		{
-			return this.serviceInfo.ServiceInfo.GetAvailableSystemInfo();
+			return this.ServiceInfo.ServiceInfo.GetAvailableSystemInfo();
 		}
 
 		/// <summary>
@@ -230,7 +230,7 @@ namespace BravaRex.Core.Client
 
 			{
 				var item = new SystemHardwareItem();
-				var family = this.serviceInfo.Processor.ProcessorFamily();
+				var family = this.ServiceInfo.Processor.ProcessorFamily();
 				// Enum.Parse throws if the family name is not a ProcessorFamily member, so an
 				// unrecognized family stops GetHardware. A null family is reported as "Unknown"
 				// instead.

@@ -164,12 +164,15 @@ namespace BravaRex.Common.Database
         }
 
         /// <summary>
-        /// Drops the columns of the named properties of T from each table that has them.
+        /// Drops the columns of the named properties of T from the table that stores T: the one
+        /// that has a column for each of T's other properties.
         /// </summary>
         public void RemoveProperties<T>(IEnumerable<string> properties)
         {
-            var names = Columns<T>().Select(c => c.Name).Intersect(properties, StringComparer.OrdinalIgnoreCase).ToList();
-            foreach (var table in this.Tables())
+            var columns = Columns<T>().Select(c => c.Name).ToList();
+            var names = columns.Intersect(properties, StringComparer.OrdinalIgnoreCase).ToList();
+            var kept = columns.Except(names, StringComparer.OrdinalIgnoreCase).ToList();
+            foreach (var table in this.Tables().Where(t => !kept.Except(this.TableColumns(t), StringComparer.OrdinalIgnoreCase).Any()))
             {
                 foreach (var column in this.TableColumns(table).Intersect(names, StringComparer.OrdinalIgnoreCase))
                 {

@@ -75,9 +75,33 @@ namespace BravaRex.HardwareServices
         public AcpiMonitoringService(IDriverWrapper driver) { }
     }
 
-    public class PchWatchdogService : NullWatchdogService
+    public class PchWatchdogService : IWatchdogService
     {
         public PchWatchdogService(IDriverWrapper driver) { }
+
+        public bool Failed => throw Device.Absent("The watchdog driver");
+
+        public bool IsEnabled => throw Device.Absent("The watchdog driver");
+
+        public bool IsPostSupportEnabled => throw Device.Absent("The watchdog driver");
+
+        public bool IsRunning => throw Device.Absent("The watchdog driver");
+
+        public TimeSpan MinimumTimeoutPeriod => throw Device.Absent("The watchdog driver");
+
+        public TimeSpan MaximumTimeoutPeriod => throw Device.Absent("The watchdog driver");
+
+        public TimeSpan CurrentCountdownTime => throw Device.Absent("The watchdog driver");
+
+        public TimeSpan TimeoutResolution => throw Device.Absent("The watchdog driver");
+
+        public void StartAtBoot(TimeSpan timeout) => throw Device.Absent("The watchdog driver");
+
+        public void Start(TimeSpan timeout) => throw Device.Absent("The watchdog driver");
+
+        public void Ping() => throw Device.Absent("The watchdog driver");
+
+        public void Stop() => throw Device.Absent("The watchdog driver");
     }
 
     public class IccProxyService : IIccHardwareService

@@ -78,11 +78,9 @@ namespace BctCore.Models
                     Data = record.ReturnValue
                 };
 
-                // The status code is copied only when an exception was recorded; otherwise it
-                // keeps its default.
+                newRecord.StatusCode = record.StatusCode;
                 if (record.ExceptionThrown != null)
                 {
-                    newRecord.StatusCode = record.StatusCode;
                     newRecord.Exception = record.ExceptionThrown.ToString();
                 }
 

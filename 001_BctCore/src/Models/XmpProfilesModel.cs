@@ -73,9 +73,8 @@ namespace BctCore.Models
 
             uint tableId = 1;
             List<RawXmpInput> profileInfo = new List<RawXmpInput>();
-            // No null check here, unlike TryParseGetProfileData, so a null profile list throws to
-            // the caller.
-            foreach (var profileValue in xmpAccess.Profile1Values)
+            // A BIOS without an XMP profile has a null profile list: it is dumped as empty.
+            foreach (var profileValue in xmpAccess.Profile1Values ?? Enumerable.Empty<XmpControlData>())
             {
                 RawXmpInput controlInfo = new RawXmpInput();
                 controlInfo.Id = profileValue.ControlId;
@@ -92,7 +91,7 @@ namespace BctCore.Models
 
             tableId = 2;
             profileInfo = new List<RawXmpInput>();
-            foreach (var profileValue in xmpAccess.Profile2Values)
+            foreach (var profileValue in xmpAccess.Profile2Values ?? Enumerable.Empty<XmpControlData>())
             {
                 RawXmpInput controlInfo = new RawXmpInput();
                 controlInfo.Id = profileValue.ControlId;

@@ -357,7 +357,7 @@ namespace BravaRex.Core.Client.StressTesting
                 while (!this.cancelled)
                 {
                     // If LaunchProcess returned null, this throws. The catch below then records
-                    // the state as Completed.
+                    // the state as Failed.
                     this.currentProcess.Refresh();
                     if (DateTime.Now > this.endTime)
                     {
@@ -456,8 +456,8 @@ namespace BravaRex.Core.Client.StressTesting
             catch (Exception e)
             {
                 Log.LogError(e + "Exception running stress test");
-                // An unexpected exception is reported as Completed, not Failed.
-                this.TestState = StressTestState.Completed;
+                // A test that could not run or be watched is reported as Failed.
+                this.TestState = StressTestState.Failed;
                 return;
             }
             finally
