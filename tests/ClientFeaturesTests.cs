@@ -2,7 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using BravaRex.Common;
 using BravaRex.Core.Client;
+using BravaRex.Core.Client.AutoTuning;
 using Xunit;
 
 namespace Tests
@@ -15,6 +18,36 @@ namespace Tests
         public ClientFeaturesTests(CoreServerFixture fixture)
         {
             this.fixture = fixture;
+        }
+
+        [Fact]
+        public void AutoTuningEndsCompleteWithoutARaiseWhereItsStressTestsCannotRun()
+        {
+            Directory.CreateDirectory(FileSystemCommon.IntelAppDataDirectory);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoTuning.db"), Path.Combine(FileSystemCommon.IntelAppDataDirectory, "AutoTuning.db"), true);
+            Func<decimal> highestTurbo = () => this.fixture.Tuning.GetAvailableControls().Single(c => c.Id == 31).ActiveValue;
+            decimal before = highestTurbo();
+
+            var autoTuning = new AutoTuning(this.fixture.Tuning, this.fixture.Monitoring);
+            autoTuning.Initialize();
+            Assert.Equal(AutoTuneState.None, autoTuning.State);
+            Assert.True(autoTuning.StartTuning(AutoTuneTarget.Turbo));
+            for (int i = 0; i < 300 && autoTuning.State == AutoTuneState.Initializing; i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            // The stress tests go through the launcher's pipe, which Mono cannot reach: they fail,
+            // and the session ends at the value it started from.
+            Assert.Equal(AutoTuneState.Complete, autoTuning.State);
+            Assert.Equal(before, highestTurbo());
+            autoTuning.StopTuning();
+
+            // The state kept in the database is the one written when the session started.
+            var next = new AutoTuning(this.fixture.Tuning, this.fixture.Monitoring);
+            next.Initialize();
+            Assert.Equal(AutoTuneState.Initializing, next.State);
+            Assert.False(next.StartTuning(AutoTuneTarget.Turbo));
         }
 
         [Fact]

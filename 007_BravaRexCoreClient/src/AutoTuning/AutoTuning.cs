@@ -193,7 +193,7 @@ namespace BravaRex.Core.Client.AutoTuning
             EventWaitHandle cancelEvent)
         {
             TestLinPac test = new TestLinPac() { TestMemory = testMemory };
-            test.Start(testDuration, () => 0.0m);
+            test.Start(testDuration, () => 0.0m, 0, null, null);
             
             while (test.TestState == StressTestState.Running)
             {
