@@ -172,9 +172,15 @@ namespace BravaRex.Common.Database
             var columns = Columns<T>().Select(c => c.Name).ToList();
             var names = columns.Intersect(properties, StringComparer.OrdinalIgnoreCase).ToList();
             var kept = columns.Except(names, StringComparer.OrdinalIgnoreCase).ToList();
-            foreach (var table in this.Tables().Where(t => !kept.Except(this.TableColumns(t), StringComparer.OrdinalIgnoreCase).Any()))
+            foreach (var table in this.Tables())
             {
-                foreach (var column in this.TableColumns(table).Intersect(names, StringComparer.OrdinalIgnoreCase))
+                var tableColumns = this.TableColumns(table);
+                if (kept.Except(tableColumns, StringComparer.OrdinalIgnoreCase).Any())
+                {
+                    continue;
+                }
+
+                foreach (var column in tableColumns.Intersect(names, StringComparer.OrdinalIgnoreCase))
                 {
                     this.Execute("ALTER TABLE " + Quote(table) + " DROP COLUMN " + Quote(column));
                 }
