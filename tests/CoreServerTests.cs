@@ -149,6 +149,12 @@ namespace Tests
                 Assert.Equal(1m, this.fixture.Monitoring.GetValue(3));
                 Assert.Equal(0m, this.fixture.Monitoring.GetValue(22));
                 Assert.Equal(0m, this.fixture.Monitoring.GetValue(12345));
+
+                // A reader's enumeration outlives the next polling pass.
+                var values = IoC.Resolve<BravaRex.XtuApplication.IMonitoring>().CurrentValues.GetEnumerator();
+                Assert.True(values.MoveNext());
+                Thread.Sleep(1500);
+                values.MoveNext();
             }
             finally
             {

@@ -97,8 +97,9 @@ namespace BctCore
                     return simulator;
                 }
             }
-            catch
+            catch (System.Exception e)
             {
+                Log.LogError(e, "Failed to load the simulation file");
             }
 
             return null;

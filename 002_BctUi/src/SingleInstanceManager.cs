@@ -57,9 +57,9 @@ namespace BctUi
 
                             using (StreamWriter writer = File.CreateText(outputFilepath))
                             {
-                                // Applies the file's audit section while the writer still holds it
+                                // Applies the file's access rules while the writer still holds it
                                 // open.
-                                File.SetAccessControl(outputFilepath, new FileSecurity(outputFilepath, AccessControlSections.Audit));
+                                File.SetAccessControl(outputFilepath, new FileSecurity(outputFilepath, AccessControlSections.Access));
                                 writer.Write(contents);
                             }
                         }

@@ -27,25 +27,29 @@ namespace BctUi
         {
             try
             {
-                // Empty, non-numeric or out-of-range text throws here, and the empty catch drops
-                // it along with any error from the view model, so the click shows nothing.
+                // Empty, non-numeric or out-of-range text throws here, as does any error from the
+                // view model; the catch tells the user that the watchdog did not start.
                 int seconds = Convert.ToInt32(StartAfterPostSeconds.Text);
                 viewModel.StartAfterPost(seconds);
             }
             catch
-            { }
+            {
+                MessageBox.Show("Failed to start the watchdog", "Failure", MessageBoxButton.OK, MessageBoxImage.Stop);
+            }
         }
 
         private void StartWatchdogImmediate_Click(object sender, RoutedEventArgs e)
         {
             try
             {
-                // Same as above: any parse or start error is silently ignored.
+                // Same as above: any parse or start error is shown to the user.
                 int seconds = Convert.ToInt32(StartImmediatelySeconds.Text);
                 viewModel.StartImmediately(seconds);
             }
             catch
-            { }
+            {
+                MessageBox.Show("Failed to start the watchdog", "Failure", MessageBoxButton.OK, MessageBoxImage.Stop);
+            }
         
         }
 

@@ -36,6 +36,7 @@ namespace XtuUiLauncher
                 }
 
                 pid = process.Id;
+                process.Dispose();
 
                 Log.LogInformation("Process shelled - PID: {0}", pid);
 
@@ -68,6 +69,7 @@ namespace XtuUiLauncher
                 }
 
                 pid = process.Id;
+                process.Dispose();
 
                 Log.LogInformation("Process started - PID: {0}", pid);
 

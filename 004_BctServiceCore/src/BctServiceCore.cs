@@ -68,12 +68,20 @@ namespace BctServiceCore
             if (disposing)
             {
                 // Still null if RegisterHosts was never called or the host constructor threw.
-                if (acpiDriverServiceHost != null)
+                if (acpiDriverServiceHost != null && acpiDriverServiceHost.State == CommunicationState.Faulted)
+                {
+                    acpiDriverServiceHost.Abort();
+                }
+                else if (acpiDriverServiceHost != null)
                 {
                     acpiDriverServiceHost.Close();
                 }
 
-                if (watchdogDriverServiceHost != null)
+                if (watchdogDriverServiceHost != null && watchdogDriverServiceHost.State == CommunicationState.Faulted)
+                {
+                    watchdogDriverServiceHost.Abort();
+                }
+                else if (watchdogDriverServiceHost != null)
                 {
                     watchdogDriverServiceHost.Close();
                 }

@@ -20,8 +20,8 @@ namespace BravaRex.XtuApplication
         private IEnumerable<IHardwareMonitorAccess> hardwareAccessMonitors;
         private SystemClocks sysClocks;
         /// <summary>
-        /// Written by the polling thread and returned by reference from CurrentValues, so readers
-        /// see entries added and replaced while they read.
+        /// Written by the polling thread under its own lock; CurrentValues returns a copy taken
+        /// under the same lock.
         /// </summary>
         private Dictionary<uint, decimal> curValues = new Dictionary<uint, decimal>();
 
@@ -36,7 +36,7 @@ namespace BravaRex.XtuApplication
 
         public Dictionary<uint, decimal> CurrentValues
         {
-            get { return curValues; }
+            get { lock (curValues) return new Dictionary<uint, decimal>(curValues); }
         }
 
         public bool IsRunning
@@ -150,7 +150,8 @@ namespace BravaRex.XtuApplication
                     {
                         // A failing monitor is logged and keeps its previous cached value; the
                         // other monitors still update in the same pass.
-                        curValues[curMonitor.MonitorId] = GetValue(curMonitor.MonitorId);
+                        var value = GetValue(curMonitor.MonitorId);
+                        lock (curValues) curValues[curMonitor.MonitorId] = value;
                     }
                     catch (Exception e)
                     {

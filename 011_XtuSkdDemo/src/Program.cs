@@ -80,8 +80,8 @@ namespace XtuSkdDemo
 
         private static bool ReportThrottling(IMonitoringLibrary obj)
         {
-            // Any exception from the monitoring calls is swallowed and treated as no throttling,
-            // so the loop continues.
+            // An exception from the monitoring calls is printed and treated as throttling, so the
+            // loop stops.
             try
             {
                 DisplayThrottling(obj);
@@ -93,8 +93,10 @@ namespace XtuSkdDemo
                     return true;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.WriteLine("Throttling could not be read: " + e.Message);
+                return true;
             }
             return false;
         }

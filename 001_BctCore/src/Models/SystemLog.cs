@@ -25,10 +25,7 @@ namespace BctCore.Models
                 obj.Message = msg;
                 BctCore.DataStructures.StatusMessage item = obj;
                 this.Messages.Add(item);
-                if (this.OnSystemMessage != null)
-                {
-                    this.OnSystemMessage(item);
-                }
+                this.OnSystemMessage?.Invoke(item);
             }
         }
 

@@ -239,7 +239,7 @@ namespace BctCore.Models
 
                 Log.LogInformation("Retrieving record for GetAvailalableControls call");
                 IEnumerable<AcpiControlInfo> controlInfo = null;
-                Log.LogInformation($"Num records raw: {this.smiHardwareRecording.SmiHardwareRecord.Count}");
+                Log.LogInformation($"Num records raw: {this.smiHardwareRecording.SmiHardwareRecord?.Count ?? 0}");
 
                 // Built once before the loop; an empty list is returned when no SMI read record
                 // exists or it fails to parse.

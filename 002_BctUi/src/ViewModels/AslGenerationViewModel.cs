@@ -73,7 +73,7 @@ namespace BctUi.ViewModels
                 // so the path already exists when the security object is built.
                 using (StreamWriter streamWriter = File.CreateText(filePath))
                 {
-                    var fileSecurity = new FileSecurity(filePath, AccessControlSections.Audit);
+                    var fileSecurity = new FileSecurity(filePath, AccessControlSections.Access);
                     File.SetAccessControl(filePath, fileSecurity);
                     streamWriter.Write(this.AslCode);
                 }
@@ -81,6 +81,7 @@ namespace BctUi.ViewModels
             catch (Exception exception)
             {
                 Log.LogError(exception + "Error occurred while saving ASL code to file.");
+                System.Windows.MessageBox.Show("Failed to save the ASL code", "Failure", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Stop);
             }
         }
     }

@@ -134,6 +134,8 @@ namespace BctUi.ViewModels
                     // IsEnabled and Timeout so the view reflects the change.
                     Log.LogError( e + "Exception thrown while initializing Watchdog Timer" );
                     this.IsEnabled = false;
+                    this.Timeout = 0;
+                    this.OperationItems.Clear();
                     Log.LogInformation( "Watchdog Present = {0}", this.IsEnabled );
                 }
             }

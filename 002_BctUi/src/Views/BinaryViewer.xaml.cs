@@ -167,7 +167,7 @@ namespace BctUi.Views
             string val = value as string;
 
             byte ret;
-            if (byte.TryParse(val, out ret))
+            if (byte.TryParse(val, System.Globalization.NumberStyles.HexNumber, culture, out ret))
             {
                 return ret;
             }

@@ -41,7 +41,7 @@ namespace BctUi.Views
                 {
                     File.SetAccessControl(path,
                         new System.Security.AccessControl.FileSecurity(path,
-                        System.Security.AccessControl.AccessControlSections.Audit));
+                        System.Security.AccessControl.AccessControlSections.Access));
 
                     // With null Data the file is still created, but left empty.
                     if (null != this.Data)
@@ -53,6 +53,7 @@ namespace BctUi.Views
             catch (System.Exception ex)
             {
                 BravaRex.Common.Log.LogError(ex + "Error occurred while saving dump file.");
+                MessageBox.Show("Failed to save the dump file", "Failure", MessageBoxButton.OK, MessageBoxImage.Stop);
             }
         }
     }
