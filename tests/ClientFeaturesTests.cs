@@ -43,11 +43,13 @@ namespace Tests
             Assert.Equal(before, highestTurbo());
             autoTuning.StopTuning();
 
-            // The state kept in the database is the one written when the session started.
+            // The database keeps the state the session ended in; only Turbo can be tuned.
             var next = new AutoTuning(this.fixture.Tuning, this.fixture.Monitoring);
             next.Initialize();
-            Assert.Equal(AutoTuneState.Initializing, next.State);
-            Assert.False(next.StartTuning(AutoTuneTarget.Turbo));
+            Assert.Equal(AutoTuneState.Complete, next.State);
+            Assert.False(next.StartTuning(AutoTuneTarget.ReferenceClock));
+            next.Initialize();
+            Assert.Equal(AutoTuneState.Complete, next.State);
         }
 
         [Fact]

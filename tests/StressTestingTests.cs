@@ -65,18 +65,18 @@ namespace Tests
         {
             var test = new TestLinPac(this.fixture.Client, new DirectProcessLibrary());
             test.Initialize();
-            test.Start(TimeSpan.FromSeconds(2), null, 0, null, null);
+            test.Start(TimeSpan.FromSeconds(2), () => 40m, 0, null, null);
             Thread.Sleep(500);
             Assert.Equal(StressTestState.Running, test.TestState);
             Assert.True(File.Exists(Path.Combine(FileSystemCommon.XtuTempDirectory, "linpack_input_data")));
             Assert.Equal(StressTestState.Completed, WaitWhileRunning(() => test.TestState, 10));
 
-            test = new TestLinPac(this.fixture.Client, new DirectProcessLibrary());
-            test.Initialize();
-            test.Start(TimeSpan.FromSeconds(60), null, 0, null, null);
+            // A second run on the same test keeps only its own temperatures.
+            test.Start(TimeSpan.FromSeconds(60), () => 50m, 0, null, null);
             Thread.Sleep(500);
             test.Cancel();
             Assert.Equal(StressTestState.Cancelled, WaitWhileRunning(() => test.TestState, 10));
+            Assert.Equal(new[] { 50m }, test.GetTemperatures());
         }
 
         [Fact]

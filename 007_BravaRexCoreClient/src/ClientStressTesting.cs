@@ -108,6 +108,7 @@ namespace BravaRex.Core.Client
 				// The exclusion file is read again on every access, so changes to it take effect
 				// the next time the list is requested.
 				var testFileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "/skin/TestConfig.xml";
+				this.testExcludeList.Clear();
 				if (File.Exists(testFileName))
 				{
 					Log.LogInformation("Found customized skin. Loading knob requests");

@@ -66,26 +66,26 @@ namespace BravaRex.Core.Client.AutoTuning
         }
 
         /// <summary>
-        /// Returns false while a session is Initializing or Running; any other state, including
-        /// Complete or Failed, may start a new one.
+        /// Returns false while a session is Initializing or Running, or for a target other than
+        /// Turbo; any other state, including Complete or Failed, may start a new one.
         /// </summary>
         public bool StartTuning(AutoTuneTarget target)
         {
-            if ((this.State == AutoTuneState.Running) || (this.State == AutoTuneState.Initializing))
+            if ((this.State == AutoTuneState.Running) || (this.State == AutoTuneState.Initializing) || (target != AutoTuneTarget.Turbo))
             {
                 return false;
             }
 
-            // The state is persisted before the thread starts, so a restart during startup reloads
-            // as Initializing and blocks a new start.
+            // The state is persisted before the thread starts, so a restart during the session
+            // reloads as Initializing and blocks a new start.
             this.State = AutoTuneState.Initializing;
             this.autoTuneDb.UpdateState(this.State);
 
-            // Only Turbo starts a worker; any other target leaves the state at Initializing and
-            // still returns true.
+            // Only Turbo gets here, and starts a worker.
             if (target == AutoTuneTarget.Turbo)
             {
                 this.tuningThread = new Thread(this.TuneTurbo);
+                this.cancelEvent?.Dispose();
                 this.cancelEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
 
                 this.tuningThread.Start();
@@ -258,8 +258,8 @@ namespace BravaRex.Core.Client.AutoTuning
 
         /// <summary>
         /// Each iteration stresses CPU, then CPU with memory, for ten seconds each, and only then
-        /// raises the value; a failing stress ends the session as Complete at the last applied
-        /// value.
+        /// raises the value; a failing stress ends the session as Complete at the last value that
+        /// passed. The state the session ends in is kept in the database.
         /// </summary>
         private void TuneTurbo()
         {
@@ -268,9 +268,11 @@ namespace BravaRex.Core.Client.AutoTuning
             if (!CheckTurboPreconditions(maxCoreTurbo))
             {
                 this.State = AutoTuneState.Failed;
+                this.autoTuneDb.UpdateState(this.State);
                 return;
             }
 
+            decimal lastStableValue = maxCoreTurbo.ActiveValue;
             try
             {
                 // Leaves only by exception: stress failure, end of range, cancel, or a proposal or
@@ -280,6 +282,7 @@ namespace BravaRex.Core.Client.AutoTuning
                     // Execute short stress for CPU and memory before starting
                     StressTurbo(false, testDuration, this.cancelEvent);
                     StressTurbo(true, testDuration, this.cancelEvent);
+                    lastStableValue = maxCoreTurbo.ActiveValue;
 
                     // Pick the next higher value on the supported list for the system
                     ProposeNextTurboValue(this.tuning, maxCoreTurbo);
@@ -293,6 +296,22 @@ namespace BravaRex.Core.Client.AutoTuning
                 Log.LogError(afe, "Auto tune stress test failed, this is the end of the at progress");
 
                 this.State = AutoTuneState.Complete;
+                if (maxCoreTurbo.ActiveValue != lastStableValue)
+                {
+                    // The value that just failed is set back to the last one that passed.
+                    try
+                    {
+                        List<ClientTuningProposalResult> proposalResults;
+                        bool requiresReboot;
+                        this.tuning.ProposeChange(new List<ClientTuningProposal> { new ClientTuningProposal() { Id = maxCoreTurbo.Id, Value = lastStableValue } }, out proposalResults, out requiresReboot);
+                        ApplyChange(this.tuning);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.LogError(e, "Exception occurred restoring the last stable turbo value");
+                        this.State = AutoTuneState.Failed;
+                    }
+                }
             }
             catch (AutoTuneEndRangeException ere)
             {
@@ -302,10 +321,16 @@ namespace BravaRex.Core.Client.AutoTuning
             catch (AutoTuneStressCanceledException ace)
             {
                 Log.LogError(ace, "Auto tune was canceled");
+                this.State = AutoTuneState.Canceled;
             }
             catch (Exception e)
             {
                 Log.LogError(e, "Exception occurred during AutoTuning");
+                this.State = AutoTuneState.Failed;
+            }
+            finally
+            {
+                this.autoTuneDb.UpdateState(this.State);
             }
         }
 

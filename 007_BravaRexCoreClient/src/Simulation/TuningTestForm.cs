@@ -21,7 +21,7 @@ namespace BravaRex.Core.Client.Simulation
     public class StressTestSimulator : IClientStressTesting
     {
         private StressSimulation simulator;
-        private StressTestState stressState;
+        private volatile StressTestState stressState;
         private System.Threading.Thread stressThread;
         private TimeSpan requestedStressDuration;
         private Intel.Overclocking.SDK.Tuning.ITuningLibrary tuningConnection;
@@ -102,6 +102,9 @@ namespace BravaRex.Core.Client.Simulation
             {
                 this.stressThread.Join();
             }
+
+            // A run that ended while the flag was being set is still reported cancelled.
+            this.stressState = StressTestState.Cancelled;
         }
 
         private void RunStress()

@@ -89,11 +89,6 @@ namespace BravaRex.Core.Client.StressTesting
             Contract.Assert(processLibrary != null, "processLibrary must not be null");
             this.processLibrary = processLibrary;
             this.TestState = StressTestState.None;
-
-            // SystemEvents holds a reference to this instance through the handler, so the instance
-            // stays reachable while the subscription lasts. That means the finalizer below cannot
-            // run until the handler has been removed.
-            SystemEvents.PowerModeChanged += this.OnPowerEvent;
         }
 
         /// <summary>
@@ -155,6 +150,9 @@ namespace BravaRex.Core.Client.StressTesting
         /// </summary>
         public virtual void Cancel()
         {
+            // The flag is set before the kill, so the loop does not take the killed process for
+            // one that ran too short.
+            this.cancelled = true;
             if (this.currentProcess != null)
             {
                 try
@@ -174,11 +172,9 @@ namespace BravaRex.Core.Client.StressTesting
                 }
             }
 
-            // The flag is set after the kill so the loop sees either the exited process or the
-            // flag, and ends. Join blocks until RunThread's finally block has run, and the test
-            // is then reported cancelled. It throws if Start was never called, because testThread
-            // is still null then.
-            this.cancelled = true;
+            // Join blocks until RunThread's finally block has run, and the test is then reported
+            // cancelled. It throws if Start was never called, because testThread is still null
+            // then.
             this.testThread.Join();
             this.TestState = StressTestState.Cancelled;
         }
@@ -241,6 +237,11 @@ namespace BravaRex.Core.Client.StressTesting
 
             this.TestState = StressTestState.Running;
             this.cancelled = false;
+            this.temperatureData.Clear();
+
+            // SystemEvents holds a reference to this instance through the handler, so it is
+            // subscribed for each run only and removed when the run ends.
+            SystemEvents.PowerModeChanged += this.OnPowerEvent;
 
             this.startTime = DateTime.Now;
             this.endTime = this.startTime + duration;
@@ -365,6 +366,7 @@ namespace BravaRex.Core.Client.StressTesting
                         if (this.currentProcess != null)
                         {
                             this.currentProcess.Kill();
+                            this.currentProcess.Dispose();
                             this.currentProcess = null;
                         }
 
@@ -398,6 +400,7 @@ namespace BravaRex.Core.Client.StressTesting
                         if (this.currentProcess != null)
                         {
                             this.currentProcess.Kill();
+                            this.currentProcess.Dispose();
                             this.currentProcess = null;
                         }
 
@@ -485,6 +488,7 @@ namespace BravaRex.Core.Client.StressTesting
                 // here undoes it. On the early return for a missing executable, DelaySleep was
                 // never called, so this simply clears the thread's flags.
                 SleepCoverage.RestoreSleep();
+                SystemEvents.PowerModeChanged -= this.OnPowerEvent;
             }
         }
 

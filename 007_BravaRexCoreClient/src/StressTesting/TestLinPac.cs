@@ -254,10 +254,10 @@ namespace BravaRex.Core.Client.StressTesting
             catch (Exception e)
             {
                 Log.LogError(e + "Error while creating LinPack input file");
-            }
 
-            // A null return means the base launches linpack with no arguments.
-            return null;
+                // Without its input file linpack is not launched: the run fails.
+                throw;
+            }
         }
 
         // Test to see if OS is 64 bit, when arch is 32 bit (for instance, if
