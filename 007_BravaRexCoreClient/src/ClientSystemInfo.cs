@@ -39,9 +39,9 @@ namespace BravaRex.Core.Client
                 systemInfo.Add(new ClientSystemInfoItem("Memory", "MemoryDeviceLocator" + i, "Device Locator", GetSystemInfoProperty(memoryInfo, "DeviceLocator", i), string.Empty, i + 1, 2));
                 systemInfo.Add(new ClientSystemInfoItem("Memory", "MemoryDefault Speed" + i, "Default Speed", GetSystemInfoProperty(memoryInfo, "Speed", i) + " MHz", string.Empty, i + 1, 3));
                 var capacity = GetSystemInfoProperty(memoryInfo, "Capacity", i);
-                // Summing raw Capacity bytes; an empty or non-numeric value throws here and aborts
-                // the whole method.
-                ulong memsize = Convert.ToUInt64(capacity);
+                // Summing raw Capacity bytes; an empty or non-numeric value counts as 0.
+                ulong memsize;
+                ulong.TryParse(capacity, out memsize);
                 memorySize += memsize;
                 systemInfo.Add(new ClientSystemInfoItem("Memory", "MemoryCapacity" + i, "Capacity", WmiMemoryFormatter(capacity), string.Empty, i + 1, 4));
                 systemInfo.Add(new ClientSystemInfoItem("Memory", "MemoryManufacturer" + i, "Manufacturer", GetSystemInfoProperty(memoryInfo, "Manufacturer", i), string.Empty, i + 1, 5));
@@ -280,7 +280,7 @@ namespace BravaRex.Core.Client
             input = input.Substring(0, input.IndexOfAny(new char[] { '+', '-' }));
 
             DateTimeOffset dateTimeOffset;
-            if (DateTimeOffset.TryParseExact(input, "yyyyMMddHHmmss.FFFFFF", CultureInfo.CurrentUICulture, DateTimeStyles.AllowLeadingWhite | DateTimeStyles.AllowTrailingWhite | DateTimeStyles.AllowInnerWhite | DateTimeStyles.AssumeUniversal, out dateTimeOffset))
+            if (DateTimeOffset.TryParseExact(input, "yyyyMMddHHmmss.FFFFFF", CultureInfo.InvariantCulture, DateTimeStyles.AllowLeadingWhite | DateTimeStyles.AllowTrailingWhite | DateTimeStyles.AllowInnerWhite | DateTimeStyles.AssumeUniversal, out dateTimeOffset))
             {
                 return dateTimeOffset.ToUniversalTime().Date.ToShortDateString();
             }

@@ -283,7 +283,7 @@ namespace BravaRex.Core.Client
         /// </summary>
         private void ClearHWBOTProperties()
         {
-            var propertiesToDelete = new[] { "Score", "PreventExport", "OverclockingRestricted", "IsEngineeringSample" };
+            var propertiesToDelete = new[] { "Score", "PreventExport", "OverclockingRestricted", "EngineeringSample" };
             // "Name" here is a ControlSetting column, not the profile's name.
             var controlPropertiesToDelete = new[] { "Name", "Units", "Min", "Max", "ReadOnly", "ControlType", "Category" };
             using(var db = new SqlCompactAdapter(this.profilePath, true))

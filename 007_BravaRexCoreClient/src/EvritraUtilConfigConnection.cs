@@ -141,12 +141,12 @@ namespace BravaRex.Core.Client
                     while (configChangeEvent.WaitOne())
                     {
                         Log.LogInformation("Evritra tuning state change event triggered");
+                        // Resetting before the handlers run keeps a signal that arrives while they
+                        // run for the next wait.
+                        configChangeEvent.Reset();
                         // Handlers run on the watch thread, so UI subscribers must marshal to
                         // their own thread.
                         this.OcStateChanged();
-                        // Resetting after the handlers run means a signal that arrives while they
-                        // run is cleared and missed.
-                        configChangeEvent.Reset();
                     }
                 }
             }

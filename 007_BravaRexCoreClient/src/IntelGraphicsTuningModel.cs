@@ -95,9 +95,9 @@ namespace BravaRex.Core.Client
                     }
 
                     var voltageSupportedValues = new List<decimal>();
-                    // The range is 0 up to but not including MaxVoltage. For example, MaxVoltage 3
-                    // gives 0, 1/256 and 2/256.
-                    for (decimal i = 0; i < gtValues.MaxVoltage; i++)
+                    // The range is 0 up to and including MaxVoltage, which the current voltage may
+                    // equal. For example, MaxVoltage 3 gives 0, 1/256, 2/256 and 3/256.
+                    for (decimal i = 0; i <= gtValues.MaxVoltage; i++)
                     {
                         voltageSupportedValues.Add(i / 256.0M);
                     }

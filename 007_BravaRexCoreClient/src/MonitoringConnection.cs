@@ -122,6 +122,7 @@ namespace BravaRex.Core.Client
                 Log.LogError(ex, "Exception occurred attempting to connect to XTU server");
             }
 
+            ((ICommunicationObject)monitor).Abort();
             return null;
         }
 

@@ -164,6 +164,7 @@ namespace BravaRex.Core.Client
                 Log.LogError(ex, "Exception occurred attempting to connect to XTU server");
             }
 
+            ((ICommunicationObject)serviceInfo).Abort();
             return null;
         }
     }

@@ -425,6 +425,7 @@ namespace BravaRex.Core.Client
                 }
 
                 // A false result or an exception yields null, which Initialize leaves in place.
+                ((ICommunicationObject)returnobject).Abort();
                 return null;
             }
         }
@@ -490,10 +491,9 @@ namespace BravaRex.Core.Client
                 if (!string.IsNullOrEmpty(metadata.Ratio))
                 {
                     decimal ratio = 0;
-                    // Parsed with the current culture. Text that fails to parse leaves Ratio at
-                    // its default. For example, "0.5" gives 0.5 where '.' is the decimal
-                    // separator.
-                    if (decimal.TryParse(metadata.Ratio, out ratio))
+                    // Parsed with the invariant culture, as the metadata writes it. Text that fails
+                    // to parse leaves Ratio at its default. For example, "0.5" gives 0.5.
+                    if (decimal.TryParse(metadata.Ratio, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out ratio))
                     {
                         clientcontrol.Ratio = ratio;
                     }
