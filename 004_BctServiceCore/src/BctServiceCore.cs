@@ -68,23 +68,30 @@ namespace BctServiceCore
             if (disposing)
             {
                 // Still null if RegisterHosts was never called or the host constructor threw.
-                if (acpiDriverServiceHost != null && acpiDriverServiceHost.State == CommunicationState.Faulted)
+                if (acpiDriverServiceHost != null)
                 {
-                    acpiDriverServiceHost.Abort();
-                }
-                else if (acpiDriverServiceHost != null)
-                {
-                    acpiDriverServiceHost.Close();
+                    CloseHost(acpiDriverServiceHost);
                 }
 
-                if (watchdogDriverServiceHost != null && watchdogDriverServiceHost.State == CommunicationState.Faulted)
+                if (watchdogDriverServiceHost != null)
                 {
-                    watchdogDriverServiceHost.Abort();
+                    CloseHost(watchdogDriverServiceHost);
                 }
-                else if (watchdogDriverServiceHost != null)
-                {
-                    watchdogDriverServiceHost.Close();
-                }
+            }
+        }
+
+        /// <summary>
+        /// Close throws on a host whose Open failed and left it faulted, so that one is aborted.
+        /// </summary>
+        private static void CloseHost(ServiceHost host)
+        {
+            if (host.State == CommunicationState.Faulted)
+            {
+                host.Abort();
+            }
+            else
+            {
+                host.Close();
             }
         }
     }

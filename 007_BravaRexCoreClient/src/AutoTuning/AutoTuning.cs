@@ -81,15 +81,11 @@ namespace BravaRex.Core.Client.AutoTuning
             this.State = AutoTuneState.Initializing;
             this.autoTuneDb.UpdateState(this.State);
 
-            // Only Turbo gets here, and starts a worker.
-            if (target == AutoTuneTarget.Turbo)
-            {
-                this.tuningThread = new Thread(this.TuneTurbo);
-                this.cancelEvent?.Dispose();
-                this.cancelEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
+            this.tuningThread = new Thread(this.TuneTurbo);
+            this.cancelEvent?.Dispose();
+            this.cancelEvent = new EventWaitHandle(false, EventResetMode.ManualReset);
 
-                this.tuningThread.Start();
-            }
+            this.tuningThread.Start();
 
             return true;
         }

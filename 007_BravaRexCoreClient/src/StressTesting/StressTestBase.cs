@@ -92,14 +92,6 @@ namespace BravaRex.Core.Client.StressTesting
         }
 
         /// <summary>
-        /// Finalizes an instance of the StressTestBase class.
-        /// </summary>
-        ~StressTestBase()
-        {
-            SystemEvents.PowerModeChanged -= this.OnPowerEvent;
-        }
-
-        /// <summary>
         /// Gets the privilege level (sid) of the child process.
         /// </summary>
         public string ProcessPrivelegeLevel { get; protected set; }
