@@ -58,14 +58,14 @@ namespace BctCore.Models
             Log.LogInformation("ACPI Record count found: " + records.Count);
             foreach (AcpiMethodCallRecord record in records)
             {
-                string str = string.Empty;
+                string output = string.Empty;
                 int outputLength = 0;
 
                 if (record.ReturnValue != null)
                 {
                     // Gives hex pairs joined by dashes, such as "0A-FF" for {0x0A, 0xFF}; a null
                     // return value leaves an empty string and a length of 0.
-                    str = System.BitConverter.ToString(record.ReturnValue);
+                    output = System.BitConverter.ToString(record.ReturnValue);
                     outputLength = record.ReturnValue.Length;
                 }
 
@@ -74,7 +74,7 @@ namespace BctCore.Models
                     Input = record.ImplementationType.ToString(),
                     MethodName = record.MethodCall.ToString(),
                     OutputLength = outputLength,
-                    Output = str,
+                    Output = output,
                     Data = record.ReturnValue
                 };
 

@@ -82,11 +82,7 @@ namespace BctCore.Models
             }
             catch (Exception e)
             {
-                BravaRex.Common.Log.LogError(string.Concat(new object[]
-                {
-                    e,
-                    "Exception cleaning up restart manager"
-                }));
+                BravaRex.Common.Log.LogError(e + "Exception cleaning up restart manager");
             }
             BravaRex.Common.Log.LogInformation("*** Done with System Initialization *** ");
         }
@@ -103,7 +99,7 @@ namespace BctCore.Models
         public void Dispose()
         {
             this.Dispose(true);
-           GC.SuppressFinalize(this);
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -151,11 +147,7 @@ namespace BctCore.Models
             }
             catch (Exception e)
             {
-                BravaRex.Common.Log.LogError(string.Concat(new object[]
-                {
-                    e,
-                    "Exception cleaning up Service Factories"
-                }));
+                BravaRex.Common.Log.LogError(e + "Exception cleaning up Service Factories");
                 throw;
             }
             SystemInitialization.TryStopService();
@@ -183,11 +175,7 @@ namespace BctCore.Models
                 }
                 catch (Exception e)
                 {
-                    BravaRex.Common.Log.LogError(string.Concat(new object[]
-                    {
-                        e,
-                        "Could not start XTUBETSERVICE."
-                    }));
+                    BravaRex.Common.Log.LogError(e + "Could not start XTUBETSERVICE.");
                     result = false;
                 }
                 return result;
@@ -214,11 +202,7 @@ namespace BctCore.Models
                 }
                 catch (Exception e)
                 {
-                    BravaRex.Common.Log.LogError(string.Concat(new object[]
-                    {
-                        e,
-                        "Could not stop XTUBETSERVICE."
-                    }));
+                    BravaRex.Common.Log.LogError(e + "Could not stop XTUBETSERVICE.");
                     result = false;
                 }
                 return result;
@@ -348,7 +332,7 @@ namespace BctCore.Models
             }
             else if (iocBiosDriver != null && iocBiosDriver.IsValid)
             {
-               pciService = new BravaRex.HardwareServices.PciHardwareService(iocBiosDriver);
+                pciService = new BravaRex.HardwareServices.PciHardwareService(iocBiosDriver);
             }
             BravaRex.Common.IoC.RegisterInstance<BravaRex.HardwareServices.IPciHardwareService>(pciService);
 
@@ -367,20 +351,20 @@ namespace BctCore.Models
                 msrService = new BravaRex.HardwareServices.MsrService(iocBiosDriver);
             }
             BravaRex.Common.IoC.RegisterInstance(typeof(BravaRex.HardwareServices.IMsrService), msrService);
-            BravaRex.HardwareServices.IOcMailboxService deviceService = new BravaRex.HardwareServices.NullOcMailboxService();
+            BravaRex.HardwareServices.IOcMailboxService ocMailboxService = new BravaRex.HardwareServices.NullOcMailboxService();
             if (simulateOcMailbox)
             {
                 IocBiosLoaded = true;
                 systemLogs.LogSystemMessage(BctCore.DataStructures.StatusType.Info, "OcMailbox is being simulated");
-                deviceService = simulator;
+                ocMailboxService = simulator;
             }
             else
             {
                 // The OC mailbox service takes the MSR service chosen above, so MSR must be
                 // resolved first.
-                deviceService = new BravaRex.HardwareServices.OcMailboxService(iocBiosDriver, msrService);
+                ocMailboxService = new BravaRex.HardwareServices.OcMailboxService(iocBiosDriver, msrService);
             }
-            BravaRex.Common.IoC.RegisterInstance<BravaRex.HardwareServices.IOcMailboxService>(deviceService);
+            BravaRex.Common.IoC.RegisterInstance<BravaRex.HardwareServices.IOcMailboxService>(ocMailboxService);
             BravaRex.HardwareServices.ISmiHardwareService smiService = new BravaRex.HardwareServices.XmlSmiStub();
             if (simulateSmi)
             {
@@ -458,10 +442,9 @@ namespace BctCore.Models
         {
             if (acpiDriver == null)
             {
-                System.ServiceModel.NetNamedPipeBinding binding = null;
                 try
                 {
-                    binding = new System.ServiceModel.NetNamedPipeBinding();
+                    var binding = new System.ServiceModel.NetNamedPipeBinding();
                     acpiChannelFactory = new System.ServiceModel.ChannelFactory<BravaRex.Common.IDriverWrapper>(binding, "net.pipe://localhost/BiosEnablementTool/AcpiDriverWrapper");
                     BravaRex.Common.IDriverWrapper driverWrapper = acpiChannelFactory.CreateChannel();
                     // A proxy that reports itself invalid is discarded and treated like a failed
@@ -475,10 +458,6 @@ namespace BctCore.Models
                     }
                     else
                     {
-                        if (driverWrapper != null)
-                        {
-                            driverWrapper = null;
-                        }
                         BravaRex.Common.Log.LogError("Error initializing ACPI Driver");
                     }
                 }
@@ -499,7 +478,6 @@ namespace BctCore.Models
                         catch
                         {
                         }
-                        binding = null;
                         systemLogs.LogSystemMessage(BctCore.DataStructures.StatusType.Error, "The ACPI Driver could not be loaded");
                     }
                 }
@@ -516,25 +494,21 @@ namespace BctCore.Models
             {
                 try
                 {
-                    var msrdriverWrapper = new BravaRex.Common.MsrDriverWrapper();
-                    if (msrdriverWrapper != null && msrdriverWrapper.IsValid)
+                    var msrDriverWrapper = new BravaRex.Common.MsrDriverWrapper();
+                    if (msrDriverWrapper.IsValid)
                     {
                         BravaRex.Common.Log.LogImportant("Starting IOCBIOS Initialization");
                         // The loaded flag and field are set before registration, so a later
                         // failure still leaves them set while the finally block sees a non-null
                         // driver.
                         IocBiosLoaded = true;
-                        iocBiosDriver = msrdriverWrapper;
+                        iocBiosDriver = msrDriverWrapper;
                         systemLogs.LogSystemMessage(BctCore.DataStructures.StatusType.Info, "IOC Bios driver loaded successfully");
                         BravaRex.Common.IoC.RegisterInstance<BravaRex.Common.IDriverWrapper>("MsrDriverWrapper", iocBiosDriver);
                     }
                     else
                     {
-                        if (msrdriverWrapper != null)
-                        {
-                            msrdriverWrapper.Dispose();
-                            msrdriverWrapper = null;
-                        }
+                        msrDriverWrapper.Dispose();
                         BravaRex.Common.Log.LogError("Error initializing IOC Bios Driver");
                     }
                 }
@@ -560,8 +534,8 @@ namespace BctCore.Models
         {
             try
             {
-                 var watchdogNamedpipeBinding = new System.ServiceModel.NetNamedPipeBinding();
-                watchdogChannelFactory = new System.ServiceModel.ChannelFactory<BravaRex.Common.IDriverWrapper>(watchdogNamedpipeBinding, "net.pipe://localhost/BiosEnablementTool/WatchdogDriverWrapper");
+                var binding = new System.ServiceModel.NetNamedPipeBinding();
+                watchdogChannelFactory = new System.ServiceModel.ChannelFactory<BravaRex.Common.IDriverWrapper>(binding, "net.pipe://localhost/BiosEnablementTool/WatchdogDriverWrapper");
                 BravaRex.Common.IDriverWrapper driverWrapper = watchdogChannelFactory.CreateChannel();
                 if (driverWrapper == null || !driverWrapper.IsValid)
                 {
@@ -582,7 +556,7 @@ namespace BctCore.Models
             {
                 // The error status is recorded whenever no valid watchdog driver results, whether
                 // from an invalid proxy or an exception.
-                if (watchdogDriver == null || watchdogDriver.IsValid == false)
+                if (watchdogDriver == null || !watchdogDriver.IsValid)
                 {
                     systemLogs.LogSystemMessage(BctCore.DataStructures.StatusType.Error, "The ICCWDT driver could not be loaded");
                 }

@@ -44,20 +44,20 @@ namespace BctCore.Models
             List<MailboxData> mailBoxDataItems = new List<MailboxData>();
             // Each platform-valid field id is tried; failures skip that id only, so the table
             // lists whatever could be read.
-            foreach (uint b in MailboxFieldId.AllIds)
+            foreach (uint fieldId in MailboxFieldId.AllIds)
             {
                 try
                 {
-                    if (this.mailboxAccess.IsMailboxValidForThisPlatform(b))
+                    if (this.mailboxAccess.IsMailboxValidForThisPlatform(fieldId))
                     {
-                        MailboxFieldInfo info = this.mailboxAccess.GetFieldInfo(b);
+                        MailboxFieldInfo info = this.mailboxAccess.GetFieldInfo(fieldId);
                         MailboxData mailData = new MailboxData
                         {
                             ReadCommand = string.Format("0x{0:X}", info.ReadCommand),
                             WriteCommand = string.Format("0x{0:X}", info.WriteCommand),
                             Param1 = string.Format("0x{0:X}", info.Param1),
                             Param2 = string.Format("0x{0:X}", info.Param2),
-                            ExpectedReturn = string.Format("0x{0:X}", this.mailboxAccess.ReadWholeMailboxValue(b))
+                            ExpectedReturn = string.Format("0x{0:X}", this.mailboxAccess.ReadWholeMailboxValue(fieldId))
                         };
 
                         // Fields sharing the same commands and parameters are listed once, keeping
@@ -96,18 +96,18 @@ namespace BctCore.Models
             {
                 try
                 {
-                    OcMailboxItem v = new OcMailboxItem
+                    OcMailboxItem item = new OcMailboxItem
                     {
                         XtuName = field.ToString()
                     };
 
                     if (mailboxAccess.IsMailboxValidForThisPlatform(field))
                     {
-                        v.BiosName = mailboxAccess.GetFieldInfo(field).Name;
+                        item.BiosName = mailboxAccess.GetFieldInfo(field).Name;
                         // The mailbox value is cast to int, so values above int.MaxValue become
                         // negative.
-                        v.Value = (int)mailboxAccess.ReadMailboxValue(field);
-                        this.OcMailboxItems.Add(v);
+                        item.Value = (int)mailboxAccess.ReadMailboxValue(field);
+                        this.OcMailboxItems.Add(item);
                     }
                 }
                 catch (Exception ex)

@@ -355,9 +355,9 @@ namespace BctCore.Models
             {
                 var tableText = new StringBuilder();
 
-                var platformDetectVals = IoC.Resolve<IPlatformDetect>();
+                var platformDetect = IoC.Resolve<IPlatformDetect>();
                 var rawPlatDetect = new RawPlatformDetect();
-                rawPlatDetect.IsiGfxPresent = platformDetectVals.IsiGfxPresent;
+                rawPlatDetect.IsiGfxPresent = platformDetect.IsiGfxPresent;
 
                 tableText.Append("\r\n\r\n@\r\n\r\n");
                 tableText.Append("[PLATFORMDETECT]\r\n");
@@ -502,9 +502,9 @@ namespace BctCore.Models
             {
                 var tableText = new StringBuilder();
 
-                var oeControlModel = IoC.Resolve<IOcMailboxModel>();
+                var ocMailboxModel = IoC.Resolve<IOcMailboxModel>();
                 tableText.Append("\r\n\r\n@\r\n\r\n");
-                tableText.Append(oeControlModel.ReadCpuInfo());
+                tableText.Append(ocMailboxModel.ReadCpuInfo());
 
                 simulationFlag = true;
                 return tableText.ToString();

@@ -6,7 +6,7 @@ namespace BctCore.Models
     /// <summary>
     /// Keeps every status message in order and forwards each new one to subscribers.
     /// </summary>
-    public class SystemLog :ISystemLog
+    public class SystemLog : ISystemLog
     {
         private object lockObject = new object();
 
@@ -20,16 +20,13 @@ namespace BctCore.Models
             // the same order across threads; handlers run while the lock is held.
             lock (this.lockObject)
             {
-                BctCore.DataStructures.StatusMessage obj = new BctCore.DataStructures.StatusMessage();
-                obj.Status = statusType;
-                obj.Message = msg;
-                BctCore.DataStructures.StatusMessage item = obj;
+                var item = new BctCore.DataStructures.StatusMessage { Status = statusType, Message = msg };
                 this.Messages.Add(item);
                 this.OnSystemMessage?.Invoke(item);
             }
         }
 
-        public SystemLog ()
+        public SystemLog()
         {
             Messages = new List<BctCore.DataStructures.StatusMessage>();
         }

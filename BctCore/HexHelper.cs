@@ -14,19 +14,19 @@ namespace BctCore
         public static string CreateHexDisplay(UInt32 value)
         {
             // convert to hex string
-            string size = Convert.ToString(value, 16).ToUpper();
+            string hexText = Convert.ToString(value, 16).ToUpper();
 
             // Two characters per byte (2*length)
-            if (size.Length == 1)
+            if (hexText.Length == 1)
             {
                 // Only one leading zero is added, so values above 0xFF keep their natural width,
                 // e.g. 0x1A3 gives "1A3h", while 5 gives "05h".
-                size = "0" + size;
+                hexText = "0" + hexText;
             }
             // make sure we designate this value has hex
-            size = size + "h";
+            hexText = hexText + "h";
 
-            return size;
+            return hexText;
         }
     }
 }

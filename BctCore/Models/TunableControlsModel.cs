@@ -105,7 +105,7 @@ namespace BctCore.Models
                 }
             }
 
-            return (decimal)hardwareValue;
+            return hardwareValue;
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace BctCore.Models
                         var knob = new BctKnob
                         {
                             Id = control.Id,
-                            Precision =  control.Precision,
+                            Precision = control.Precision,
                             MinDisplayValue = control.MinimumDisplayValue,
                             MaxDisplayValue = control.MaximumDisplayValue,
                             MinBiosValue = control.MinimumBiosValue,
@@ -322,7 +322,7 @@ namespace BctCore.Models
                             Log.LogError($"No SMI Tuning control found for control: {control.Id}");
                         }
 
-                        var  acpiControl = acpiHardwareInit.AvailableControls.FirstOrDefault(v => v.ControlId == control.Id);
+                        var acpiControl = acpiHardwareInit.AvailableControls.FirstOrDefault(v => v.ControlId == control.Id);
 
                         if (acpiControl != null && acpiControl.SupportedValues != null)
                         {
@@ -454,7 +454,7 @@ namespace BctCore.Models
         private void ValidateTurboControl(uint controlId)
         {
             // Locked parts of families below 6 are flagged and skip the core-count check.
-            if (!this.platformInfo.IsUnlockedPart && (int)this.platformInfo.ProcessorFamily < 6)
+            if (!this.platformInfo.IsUnlockedPart && this.platformInfo.ProcessorFamily < ProcessorFamily.SkyLake)
             {
                 ControlValidationManager.Add(controlId, ValidationErrorType.Unsupported, "Turbo ratio limit controls are unsupported on locked parts.");
                 return;
