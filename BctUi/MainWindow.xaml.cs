@@ -34,9 +34,9 @@ namespace BctUi
             object sender, SelectionChangedEventArgs e)
         {
             // The navigation list's selected index picks the view; any other sender is ignored.
-            ListBox		tc = sender as ListBox;
-            if (null != tc) {
-                this.viewModel.NavigateToIndex(tc.SelectedIndex);
+            ListBox navList = sender as ListBox;
+            if (null != navList) {
+                this.viewModel.NavigateToIndex(navList.SelectedIndex);
             }
         }
 
@@ -51,11 +51,11 @@ namespace BctUi
 
             // Disposing the Process only releases its handle; the Explorer window it started stays
             // open.
-            using (Process prc = new Process())
+            using (Process explorer = new Process())
             {
-                prc.StartInfo.FileName = windir + @"\explorer.exe";
-                prc.StartInfo.Arguments = BravaRex.Common.FileSystemCommon.BetLogDataDirectory;
-                prc.Start();
+                explorer.StartInfo.FileName = windir + @"\explorer.exe";
+                explorer.StartInfo.Arguments = BravaRex.Common.FileSystemCommon.BetLogDataDirectory;
+                explorer.Start();
             }
         }
 
@@ -71,10 +71,10 @@ namespace BctUi
 
         private void AboutMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            AboutView av = new AboutView();
+            AboutView aboutView = new AboutView();
             // Setting Owner keeps the modal dialog tied to the main window.
-            av.Owner = this;
-            av.ShowDialog();
+            aboutView.Owner = this;
+            aboutView.ShowDialog();
         }
 
         private void DumpMenuItem_Click(object sender, RoutedEventArgs e)
@@ -89,9 +89,9 @@ namespace BctUi
 
         private void AslGenMenuItem_Click(object sender, RoutedEventArgs e)
         {
-            AslGeneratorView av = new AslGeneratorView();
-            av.Owner = this;
-            av.ShowDialog();
+            AslGeneratorView aslGeneratorView = new AslGeneratorView();
+            aslGeneratorView.Owner = this;
+            aslGeneratorView.ShowDialog();
         }
     }
 }
