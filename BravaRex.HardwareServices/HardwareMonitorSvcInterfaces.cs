@@ -14,7 +14,7 @@ namespace BravaRex.HardwareServices
         ActiveCoreCount = 0x02,
         TurboBoostFreq = 0x04,
         ThrottlePercent = 0x08,
-        GraphicsFrequency = 0x010
+        GraphicsFrequency = 0x10
     }
 
     /// <summary> Provides applications with access to cpu metrics such as temperature and
@@ -36,6 +36,6 @@ namespace BravaRex.HardwareServices
         /// </summary>
         void StartMonitor(CpuMonEnum hardwareMonitorType);
 
-        void StopMonitor();   
+        void StopMonitor();
     }
 }
