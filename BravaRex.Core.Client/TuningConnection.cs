@@ -164,32 +164,32 @@ namespace BravaRex.Core.Client
         /// </summary>
         public List<ClientTuningControl> GetAvailableControls()
         {
-            List<ClientTuningControl> clientcontrols = new List<ClientTuningControl>();
+            List<ClientTuningControl> clientControls = new List<ClientTuningControl>();
             try
             {
                 List<uint> ids = tuning.GetControlIds();
                 if (ids == null)
                 {
                     Log.LogError("Get Control Ids call returned null from server");
-                    return clientcontrols;
+                    return clientControls;
                 }
 
-                foreach (uint currentid in ids)
+                foreach (uint controlId in ids)
                 {
                     // Each id is caught separately, so one failing control is skipped without
                     // losing the rest.
                     try
                     {
-                        XtuTuningControl xtucontrol = tuning.GetControl(currentid);
-                        ClientTuningControl clientcontrol = CreateClientControl(xtucontrol);
-                        if (clientcontrol != null)
+                        XtuTuningControl xtuControl = tuning.GetControl(controlId);
+                        ClientTuningControl clientControl = CreateClientControl(xtuControl);
+                        if (clientControl != null)
                         {
-                            clientcontrols.Add(clientcontrol);
+                            clientControls.Add(clientControl);
                         }
                     }
                     catch (Exception ex)
                     {
-                        Log.LogError(ex, "Exception occurred obtaining control for id: " + currentid);
+                        Log.LogError(ex, "Exception occurred obtaining control for id: " + controlId);
                     }
                 }
             }
@@ -198,7 +198,7 @@ namespace BravaRex.Core.Client
                 Log.LogError(ex, "Exception communicating with server");
             }
 
-            return clientcontrols;
+            return clientControls;
         }
 
         /// <summary>
@@ -464,16 +464,16 @@ namespace BravaRex.Core.Client
         /// </summary>
         private ClientTuningControl CreateClientControl(XtuTuningControl control)
         {
-            ClientTuningControl clientcontrol = new ClientTuningControl();
-            clientcontrol.Id = control.Id;
-            clientcontrol.ActiveValue = control.ActiveValue;
-            clientcontrol.DefaultValue = control.DefaultValue;
-            clientcontrol.ProposedValue = control.ProposedValue;
-            clientcontrol.BootValue = control.BootValue;
-            clientcontrol.SupportedValues = control.SupportedValues;
-            clientcontrol.RequiresReboot = control.RequiresReboot;
-            clientcontrol.ReadOnly = control.ReadOnly;
-            clientcontrol.Enabled = control.Enabled;
+            ClientTuningControl clientControl = new ClientTuningControl();
+            clientControl.Id = control.Id;
+            clientControl.ActiveValue = control.ActiveValue;
+            clientControl.DefaultValue = control.DefaultValue;
+            clientControl.ProposedValue = control.ProposedValue;
+            clientControl.BootValue = control.BootValue;
+            clientControl.SupportedValues = control.SupportedValues;
+            clientControl.RequiresReboot = control.RequiresReboot;
+            clientControl.ReadOnly = control.ReadOnly;
+            clientControl.Enabled = control.Enabled;
 
             // Now get the metadata values for this control
             KnobMetadata metadata;
@@ -481,13 +481,13 @@ namespace BravaRex.Core.Client
             // others stay unset.
             if (knobMetadata.TryGetKnob(control.Id, out metadata))
             {
-                clientcontrol.Name = metadata.Name;
-                clientcontrol.Description = metadata.Description;
-                clientcontrol.Category = metadata.Category;
-                clientcontrol.Units = metadata.Units;
-                clientcontrol.ControlType = metadata.ControlType;
-                clientcontrol.Enumeration = metadata.Enumeration;
-                clientcontrol.CategoryOrder = metadata.CategoryOrder;
+                clientControl.Name = metadata.Name;
+                clientControl.Description = metadata.Description;
+                clientControl.Category = metadata.Category;
+                clientControl.Units = metadata.Units;
+                clientControl.ControlType = metadata.ControlType;
+                clientControl.Enumeration = metadata.Enumeration;
+                clientControl.CategoryOrder = metadata.CategoryOrder;
                 if (!string.IsNullOrEmpty(metadata.Ratio))
                 {
                     decimal ratio = 0;
@@ -495,12 +495,12 @@ namespace BravaRex.Core.Client
                     // to parse leaves Ratio at its default. For example, "0.5" gives 0.5.
                     if (decimal.TryParse(metadata.Ratio, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out ratio))
                     {
-                        clientcontrol.Ratio = ratio;
+                        clientControl.Ratio = ratio;
                     }
                 }
             }
 
-            return clientcontrol;
+            return clientControl;
         }
     }
 }

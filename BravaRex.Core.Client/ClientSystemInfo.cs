@@ -173,15 +173,15 @@ namespace BravaRex.Core.Client
                 int bins;
                 if (conn.TryLookupIntItem("NumAllowedOCTurboBins", out bins))
                 {
-                    string oclock = bins.ToString();
+                    string turboBins = bins.ToString();
                     // A count of zero or below, or exactly 7, is shown as Unlimited rather than as
                     // a number.
                     if (bins <= 0 || bins == 7)
                     {
-                        oclock = "Unlimited";
+                        turboBins = "Unlimited";
                     }
 
-                    systemInfo.Add(new ClientSystemInfoItem("Processor", "OverclockableTurboBins", "Possible Turbo Bins", oclock, string.Empty, 0, 4));
+                    systemInfo.Add(new ClientSystemInfoItem("Processor", "OverclockableTurboBins", "Possible Turbo Bins", turboBins, string.Empty, 0, 4));
                 }
 
                 string overclockable;

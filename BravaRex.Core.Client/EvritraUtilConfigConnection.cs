@@ -122,14 +122,14 @@ namespace BravaRex.Core.Client
         private void StateChangeNotificationProc()
         {
             Log.LogInformation("Evritra state change event watch thread started");
-            var securityIdentifier = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-            var securityIdentifier2 = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            var localSystemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+            var administratorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
 
             var securityNotification = new EventWaitHandleSecurity();
             // Only LocalSystem and Administrators get access rights, and those apply only if this
             // process is the one that creates the event.
-            securityNotification.AddAccessRule(new EventWaitHandleAccessRule(securityIdentifier, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow));
-            securityNotification.AddAccessRule(new EventWaitHandleAccessRule(securityIdentifier2, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow));
+            securityNotification.AddAccessRule(new EventWaitHandleAccessRule(localSystemSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow));
+            securityNotification.AddAccessRule(new EventWaitHandleAccessRule(administratorsSid, EventWaitHandleRights.Modify | EventWaitHandleRights.Synchronize, AccessControlType.Allow));
 
             bool createdNew = false;
             try
