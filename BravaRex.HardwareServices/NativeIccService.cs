@@ -106,7 +106,7 @@ namespace BravaRex.HardwareServices {
             if( status != Icc.IccLibStatus.Success ) {
                throw new InvalidOperationException( string.Format( "Failed IccLibAcquireCurrentSettingOwnership: {0}", status ) );
             }
-            Icc.IccLibStatus setStatus;
+            Icc.IccLibStatus releaseStatus;
             try {
                try {
                   status = nativeMethods.IccLibSetCurrentClockSettings( (byte)clockId, settings );
@@ -117,15 +117,15 @@ namespace BravaRex.HardwareServices {
                }
             } finally {
                // Release runs in finally so ownership is given back even when the set call throws.
-               setStatus = nativeMethods.IccLibReleaseCurrentSettingOwnership( (byte)clockId );
-               if( setStatus != Icc.IccLibStatus.Success ) {
-                  Log.LogError( "Failed IccLibReleaseCurrentSettingOwnership: {0}", setStatus );
+               releaseStatus = nativeMethods.IccLibReleaseCurrentSettingOwnership( (byte)clockId );
+               if( releaseStatus != Icc.IccLibStatus.Success ) {
+                  Log.LogError( "Failed IccLibReleaseCurrentSettingOwnership: {0}", releaseStatus );
                }
             }
             // A release failure is reported before a set failure, so when both fail the caller
             // sees the release error.
-            if( setStatus != Icc.IccLibStatus.Success ) {
-               throw new InvalidOperationException( string.Format( "Failed IccLibReleaseCurrentSettingOwnership: {0}", setStatus ) );
+            if( releaseStatus != Icc.IccLibStatus.Success ) {
+               throw new InvalidOperationException( string.Format( "Failed IccLibReleaseCurrentSettingOwnership: {0}", releaseStatus ) );
             }
             if( status != Icc.IccLibStatus.Success ) {
                throw new InvalidOperationException( string.Format( "Failed IccLibSetCurrentClockSettings: {0}", status ) );

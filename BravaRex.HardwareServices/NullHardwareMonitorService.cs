@@ -19,8 +19,7 @@ namespace BravaRex.HardwareServices {
       public System.Array ReadCpuThermals() {
          // A one-element zeroed array is returned instead of null or empty so callers can index
          // element 0.
-         byte[] ret = new byte[1];
-         return ret;
+         return new byte[1];
       }
 
       public void StartMonitor( CpuMonEnum hardwareMonitorType ) { }
