@@ -82,7 +82,7 @@ namespace BravaRex.XtuApplication
             {
                 // Have to go through the raw interface to obtain the flags
                 var msr = IoC.Resolve<IMsrAccess>();
-                var cpuidData = msr.ReadCpuInfo(1);
+                var cpuidData = msr.ReadCpuInfo((uint)ProcessorInfoType.PROCESSOR_FAMILY_MODEL);
 
                 byte processorType;
                 CpuIdWrapper.EcxProcessorFeatureFlags ecxFeatures;
@@ -148,18 +148,18 @@ namespace BravaRex.XtuApplication
             uint registerOffset = 0;
             uint registerValue;
             var processorInfoTypes = new List<ProcessorInfoType>();
-            string retVal = null;
+            string brandString = null;
             processorInfoTypes.Add(ProcessorInfoType.PROCESSOR_BRAND_STRING_ONE);
             processorInfoTypes.Add(ProcessorInfoType.PROCESSOR_BRAND_STRING_TWO);
             processorInfoTypes.Add(ProcessorInfoType.PROCESSOR_BRAND_STRING_THREE);
             try
             {
-                cpuidData = msr.ReadCpuInfo(0x80000000u);
+                cpuidData = msr.ReadCpuInfo((uint)ProcessorInfoType.PROCESSOR_EXTENDED_FUNCTION_COUNT);
                 registerValue = cpuidData[0];
 
                 // Only if the highest extended function available reaches the leaf of the last brand string part
                 // can we retrieve Processor Brand string. This structure determines if we can read the brand string all together.
-                if (registerValue >= 0x80000004u)
+                if (registerValue >= (uint)ProcessorInfoType.PROCESSOR_BRAND_STRING_THREE)
                 {
                     foreach (var processorInfoType in processorInfoTypes)
                     {
@@ -181,11 +181,11 @@ namespace BravaRex.XtuApplication
                     Log.LogInformation("Brand String Bytes:");
                     // Only the last byte is dropped; any padding or earlier terminator bytes
                     // inside the 48 remain in the string.
-                    retVal = Encoding.UTF8.GetString(processorBrandRegisters, 0, processorBrandRegisters.Length - 1); // -1 to drop the final byte, which holds the null terminator
+                    brandString = Encoding.UTF8.GetString(processorBrandRegisters, 0, processorBrandRegisters.Length - 1); // -1 to drop the final byte, which holds the null terminator
                 }
                 else
                 {
-                    Log.LogInformation(string.Format("The current processor does not support retrieval of the Processor Brand string."));
+                    Log.LogInformation("The current processor does not support retrieval of the Processor Brand string.");
                 }
             }
             catch (Exception e)
@@ -193,7 +193,7 @@ namespace BravaRex.XtuApplication
                 Log.LogError(string.Format("Error retrieving the processor brand string: {0}", e));
             }
 
-            return retVal;
+            return brandString;
         }
         
         private static string GetProcessorInstructions(CpuIdWrapper.ProcessorInstructionSets instructions)

@@ -169,7 +169,6 @@ namespace BravaRex.XtuApplication
             // First we must ensure that both dependent tunable controls are available 
             if (referenceClock != null && qpiMultiplier != null)
             {
-                uint ctlId = QpiDataRateControlId;
                 // Each of the four states is multiplied independently, so the derived proposed
                 // value follows the proposed inputs only; for example a proposed reference clock
                 // of 100 with a proposed multiplier of 32 gives 3200.
@@ -177,7 +176,7 @@ namespace BravaRex.XtuApplication
                 decimal active = referenceClock.Active * qpiMultiplier.Active;
                 decimal defValue = referenceClock.Default * qpiMultiplier.Default;
                 decimal bootvalue = referenceClock.AtBoot * qpiMultiplier.AtBoot;
-                return CreateDerivedControlData(ctlId, proposed, active, defValue, bootvalue);
+                return CreateDerivedControlData(QpiDataRateControlId, proposed, active, defValue, bootvalue);
             }
             else
             {
@@ -205,14 +204,13 @@ namespace BravaRex.XtuApplication
             // First we must ensure that both dependent tunable controls are available 
             if (refClock != null && ratio != null)
             {
-                uint ctlId = MaximumTurboFreqControlId;
                 // For example, a reference clock of 100 with a ratio of 45 gives a maximum turbo
                 // frequency of 4500.
                 decimal proposed = refClock.Proposed * ratio.Proposed;
                 decimal active = refClock.Active * ratio.Active;
                 decimal defValue = refClock.Default * ratio.Default;
                 decimal bootvalue = refClock.AtBoot * ratio.AtBoot;
-                return CreateDerivedControlData(ctlId, proposed, active, defValue, bootvalue);
+                return CreateDerivedControlData(MaximumTurboFreqControlId, proposed, active, defValue, bootvalue);
             }
             else
             {
@@ -234,18 +232,16 @@ namespace BravaRex.XtuApplication
             // First we must ensure that one of the combination of control dependencies are resolved 
             if (refClock != null && memMultiplier != null)
             {
-                uint ctlId = MemoryClockFreqControlId;
                 // For example, a reference clock of 100 with a memory multiplier of 16 gives 1600.
                 decimal proposed = refClock.Proposed * memMultiplier.Proposed;
                 decimal active = refClock.Active * memMultiplier.Active;
                 decimal defValue = refClock.Default * memMultiplier.Default;
                 decimal bootvalue = refClock.AtBoot * memMultiplier.AtBoot;
-                return CreateDerivedControlData(ctlId, proposed, active, defValue, bootvalue);
+                return CreateDerivedControlData(MemoryClockFreqControlId, proposed, active, defValue, bootvalue);
             }
             else if (memClock != null)
             {
-                uint ctlId = MemoryClockFreqControlId;
-                return CreateDerivedControlData(ctlId, memClock.Proposed, memClock.Active, memClock.Default, memClock.AtBoot);
+                return CreateDerivedControlData(MemoryClockFreqControlId, memClock.Proposed, memClock.Active, memClock.Default, memClock.AtBoot);
             }
             else
             {
@@ -269,14 +265,13 @@ namespace BravaRex.XtuApplication
                 return null;
             }
 
-            uint ctlId = NonTurboFrequencyControlId;
             // For example, a reference clock of 100 with a maximum non-turbo ratio of 36 gives
             // 3600.
             decimal proposed = refClock.Proposed * ratio.Proposed;
             decimal active = refClock.Active * ratio.Active;
             decimal defValue = refClock.Default * ratio.Default;
             decimal bootvalue = refClock.AtBoot * ratio.AtBoot;
-            return CreateDerivedControlData(ctlId, proposed, active, defValue, bootvalue);
+            return CreateDerivedControlData(NonTurboFrequencyControlId, proposed, active, defValue, bootvalue);
         }
     }
 }

@@ -165,7 +165,7 @@ namespace BravaRex.XtuApplication
 
         private decimal GetValue(uint id)
         {
-            var monVal = (decimal)0.0;
+            var monVal = 0M;
 
             foreach (IHardwareMonitorAccess curMonAcc in hardwareAccessMonitors)
             {
@@ -180,7 +180,7 @@ namespace BravaRex.XtuApplication
                     {
                         // Monitor 6 is scaled by the reference clock and halved, e.g. a raw 2 with
                         // a 100 reference clock gives 100.
-                        monVal = monVal * sysClocks.ReferenceClock * (decimal)0.5;
+                        monVal = monVal * sysClocks.ReferenceClock * 0.5M;
                     }
                 }
             }

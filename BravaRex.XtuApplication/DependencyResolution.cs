@@ -244,9 +244,9 @@ namespace BravaRex.XtuApplication
         /// <param name="controlIds"></param>
         internal static void SetDisabledDefault(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<uint> controlIds)
         {
-            foreach (uint cid in controlIds)
+            foreach (uint controlId in controlIds)
             {
-                SetDisabledDefault(tuningState, cid);
+                SetDisabledDefault(tuningState, controlId);
             }
         }
 
@@ -276,9 +276,9 @@ namespace BravaRex.XtuApplication
         /// <param name="newValue"></param>
         internal static void SetRebootRequired(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<uint> controlIds, bool newValue)
         {
-            foreach (uint cid in controlIds)
+            foreach (uint controlId in controlIds)
             {
-                SetRebootRequired(tuningState, cid, newValue);
+                SetRebootRequired(tuningState, controlId, newValue);
             }
         }
 
@@ -483,7 +483,7 @@ namespace BravaRex.XtuApplication
             {
                 // Only an exact 0.0M disables TDC here. Any other proposed value leaves TDC alone,
                 // even if the TDC register reads 0.
-                disableTdc = tuningItem.Proposed == 0.0M;
+                disableTdc = tuningItem.Proposed == DisabledValue;
             }
             // If the power limit control isn't part of the tuning state (i.e. this is an intitial update)
             // then look at the Tdc hardware enable control
@@ -521,7 +521,7 @@ namespace BravaRex.XtuApplication
             ProposableTuningControl tuningItem = tuningState.SingleOrDefault(v => v.ControlId == (uint) TuningControlId.SandybridgeGfxCoreVidLockEnable);
 
             if ((tuningItem != null) && 
-                (tuningItem.Proposed == 1.0M))
+                (tuningItem.Proposed == EnabledValue))
             {
                 SetDisabledDefault(tuningState, itemsToDisable);
             }
@@ -544,7 +544,7 @@ namespace BravaRex.XtuApplication
             ProposableTuningControl tuningItem = tuningState.SingleOrDefault(v => v.ControlId == (uint) TuningControlId.SandybridgeGfxCoreLimitEnable);
 
             if ((tuningItem != null) &&
-                (tuningItem.Proposed == 0.0M))
+                (tuningItem.Proposed == DisabledValue))
             {
                 SetDisabledDefault(tuningState, itemsToDisable);
             }
@@ -571,7 +571,7 @@ namespace BravaRex.XtuApplication
 
             // If the control is present and enabled to a value of 1
             if ((tuningItem != null) &&
-                (tuningItem.Proposed == 1.0M))
+                (tuningItem.Proposed == EnabledValue))
             {
                 SetDisabledDefault(tuningState, itemsToDisable);
             }
@@ -594,7 +594,7 @@ namespace BravaRex.XtuApplication
 
             // If the control is present and disabled to a value of 0
             if ((tuningItem != null) &&
-                (tuningItem.Proposed == 0.0M))
+                (tuningItem.Proposed == DisabledValue))
             {
                 SetDisabledDefault(tuningState, itemsToDisable);
             }
@@ -621,7 +621,7 @@ namespace BravaRex.XtuApplication
 
             // If the control is present and disabled to a value of 0
             if ((tuningItem != null) &&
-                (tuningItem.Proposed == 0.0M))
+                (tuningItem.Proposed == DisabledValue))
             {
                 SetDisabledDefault(tuningState, itemsToDisable);
             }
@@ -656,7 +656,7 @@ namespace BravaRex.XtuApplication
             if (tuningItem != null)
             {
                 // Value of 1 means the control is active
-                isLocked = tuningItem.Active == 1.0M;
+                isLocked = tuningItem.Active == EnabledValue;
             }
             // There is no control - instead look to MSR
             else
@@ -684,16 +684,16 @@ namespace BravaRex.XtuApplication
 
                 foreach (uint control in itemsToDisable)
                 {
-                    ProposableTuningControl tuningItem2 = tuningState.SingleOrDefault(v => v.ControlId == control);
+                    ProposableTuningControl dependentItem = tuningState.SingleOrDefault(v => v.ControlId == control);
 
                     // If any dependent control is proposed away from its active value, the TDP
                     // control itself is proposed to 0 and made settable. The loop exits at the
                     // first mismatch.
-                    if ((tuningItem2 != null) &&
-                        (tuningItem2.Proposed != tuningItem2.Active))
+                    if ((dependentItem != null) &&
+                        (dependentItem.Proposed != dependentItem.Active))
                     {
                         // Force item disable
-                        tuningItem.Proposed = 0.0M;
+                        tuningItem.Proposed = DisabledValue;
                         // Returning here skips the path that marks the TDP control as not
                         // settable.
                         tuningItem.Settable = true;
@@ -714,8 +714,6 @@ namespace BravaRex.XtuApplication
                 // not need a reboot.
                 tuningItem.Settable = false;
             }
-
-            return;
         }
 
         /// <summary>
@@ -861,12 +859,12 @@ namespace BravaRex.XtuApplication
 
             if (eistControl != null)
             {
-                isEistEnabled = eistControl.Proposed == 1.0M;
+                isEistEnabled = eistControl.Proposed == EnabledValue;
             }
 
             if (turboControl != null)
             {
-                isTurboEnabled = turboControl.Proposed == 1.0M;
+                isTurboEnabled = turboControl.Proposed == EnabledValue;
             }
 
             // If eist is disabled, turbo must be disabled
@@ -874,7 +872,7 @@ namespace BravaRex.XtuApplication
             {
                 // Turbo is forced to exactly 0 and locked whenever EIST is off, even if the user
                 // proposed turbo on.
-                SetDisabled(tuningState, (uint)TuningControlId.CoreTurboBoostEnable, 0.0M);
+                SetDisabled(tuningState, (uint)TuningControlId.CoreTurboBoostEnable, DisabledValue);
                 isTurboEnabled = false;
             }
 

@@ -114,9 +114,9 @@ namespace BravaRex.XtuApplication
                 this.tuningControls.Add(proposedControl);
             }
 
-            // When control 63 is present, every control reported as a turbo ratio control is
+            // When the run-time turbo override is present, every control reported as a turbo ratio control is
             // dropped before dependencies are resolved, so they cannot be proposed.
-            if (this.tuningControls.Contains(ctrl => ctrl.ControlId == 63))
+            if (this.tuningControls.Contains(ctrl => ctrl.ControlId == (uint)TuningControlId.RunTimeTurboOverride))
             {
                 Log.LogInformation("Run-time turbo override present: removing all available turbo ratio controls.");
                 this.tuningControls.RemoveAll(ctrl => ControlIdHelper.IsTurboRatioControl(ctrl.ControlId));
@@ -161,7 +161,7 @@ namespace BravaRex.XtuApplication
 
         public List<List<TuningProposal>> GetXmpProfiles()
         {
-            List<List<TuningProposal>> XmpProfiles = new List<List<TuningProposal>>();
+            List<List<TuningProposal>> xmpProfiles = new List<List<TuningProposal>>();
 
             // A profile with a null or empty value list is skipped, so the result may hold zero,
             // one or two lists, and index 0 is not always profile 1.
@@ -173,7 +173,7 @@ namespace BravaRex.XtuApplication
                     profile1.Add(new TuningProposal() { ControlId = prof.ControlId, ProposedValue = prof.FormattedValue });
                 }
 
-                XmpProfiles.Add(profile1);
+                xmpProfiles.Add(profile1);
             }
 
             if (this.xmpAccess.Profile2Values != null && this.xmpAccess.Profile2Values.Count() > 0)
@@ -184,10 +184,10 @@ namespace BravaRex.XtuApplication
                     profile2.Add(new TuningProposal() { ControlId = prof.ControlId, ProposedValue = prof.FormattedValue });
                 }
 
-                XmpProfiles.Add(profile2);
+                xmpProfiles.Add(profile2);
             }
 
-            return XmpProfiles;
+            return xmpProfiles;
         }
 
         public void DiscardChanges(out IList<TuningProposalResult> changeList)
