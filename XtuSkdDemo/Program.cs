@@ -30,12 +30,12 @@ namespace XtuSkdDemo
                 // missing, disabled or already at its maximum is skipped.
                 for (int i = 0; i < 4; i++)
                 {
-                    TuneCorebyStpes(tLib, (uint)(i + 29));
+                    TuneCoreBySteps(tLib, (uint)(i + 29));
                 }
                 // The pause gives the new tuning values time to take effect before the throttling
                 // monitors are read.
                 Thread.Sleep(2000);
-                // ocSupported reflects only the last TuneCorebyStpes call, so the loop stops when
+                // ocSupported reflects only the last TuneCoreBySteps call, so the loop stops when
                 // control 32 cannot be raised, even if controls 29 to 31 were tuned.
                 if (!ocSupported || ReportThrottling(mLib))
                 {
@@ -46,7 +46,7 @@ namespace XtuSkdDemo
             }
         }
 
-        private static void TuneCorebyStpes(ITuningLibrary tuningLibrary, uint id)
+        private static void TuneCoreBySteps(ITuningLibrary tuningLibrary, uint id)
         {
             var availableControls = tuningLibrary.GetAvailableControls();
             var control = availableControls.FirstOrDefault(v => v.Id == id);
@@ -78,16 +78,16 @@ namespace XtuSkdDemo
         }
 
 
-        private static bool ReportThrottling(IMonitoringLibrary obj)
+        private static bool ReportThrottling(IMonitoringLibrary monitoringLibrary)
         {
             // An exception from the monitoring calls is printed and treated as throttling, so the
             // loop stops.
             try
             {
-                DisplayThrottling(obj);
-                if(obj.GetValue(CurrentLimitThrottlingId)> 0 ||
-                   obj.GetValue(PowerLimitThrottlingId) > 0 ||
-                   obj.GetValue(ThermalThrottlingId) > 0)
+                DisplayThrottling(monitoringLibrary);
+                if(monitoringLibrary.GetValue(CurrentLimitThrottlingId)> 0 ||
+                   monitoringLibrary.GetValue(PowerLimitThrottlingId) > 0 ||
+                   monitoringLibrary.GetValue(ThermalThrottlingId) > 0)
                 {
                     Console.WriteLine("Throttling is been reported");
                     return true;
@@ -101,12 +101,12 @@ namespace XtuSkdDemo
             return false;
         }
 
-        private static void DisplayThrottling(IMonitoringLibrary obj)
+        private static void DisplayThrottling(IMonitoringLibrary monitoringLibrary)
         {
             // Each value is multiplied by 100 for display, so a reading of 0.25 prints as 25%.
-            Console.WriteLine("Current Limit Throttling:" + obj.GetValue(CurrentLimitThrottlingId) * 100 + "%");
-            Console.WriteLine("Power Limit Throttling:" + obj.GetValue(PowerLimitThrottlingId) * 100 + "%");
-            Console.WriteLine("Thermal Throttling:" + obj.GetValue(ThermalThrottlingId) * 100 + "%");
+            Console.WriteLine("Current Limit Throttling:" + monitoringLibrary.GetValue(CurrentLimitThrottlingId) * 100 + "%");
+            Console.WriteLine("Power Limit Throttling:" + monitoringLibrary.GetValue(PowerLimitThrottlingId) * 100 + "%");
+            Console.WriteLine("Thermal Throttling:" + monitoringLibrary.GetValue(ThermalThrottlingId) * 100 + "%");
         }
     }
 
