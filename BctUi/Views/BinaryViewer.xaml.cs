@@ -105,27 +105,27 @@ namespace BctUi.Views
             this.DataList.Clear();
             for (int i = 0; i < this.data.Count; i += 16)
             {
-                DataGridRow dgr = new DataGridRow();
-                dgr.Address = (uint)i;
+                DataGridRow row = new DataGridRow();
+                row.Address = (uint)i;
                 // X0 needs no bounds check, because the loop guarantees i < Count.
-                dgr.X0 = this.data[i];
-                if (i + 1 < this.data.Count) { dgr.X1 = (byte)this.data[i + 1]; }
-                if (i + 2 < this.data.Count) { dgr.X2 = (byte)this.data[i + 2]; }
-                if (i + 3 < this.data.Count) { dgr.X3 = (byte)this.data[i + 3]; }
-                if (i + 4 < this.data.Count) { dgr.X4 = (byte)this.data[i + 4]; }
-                if (i + 5 < this.data.Count) { dgr.X5 = (byte)this.data[i + 5]; }
-                if (i + 6 < this.data.Count) { dgr.X6 = (byte)this.data[i + 6]; }
-                if (i + 7 < this.data.Count) { dgr.X7 = (byte)this.data[i + 7]; }
-                if (i + 8 < this.data.Count) { dgr.X8 = (byte)this.data[i + 8]; }
-                if (i + 9 < this.data.Count) { dgr.X9 = (byte)this.data[i + 9]; }
-                if (i + 10 < this.data.Count) { dgr.XA = (byte)this.data[i + 10]; }
-                if (i + 11 < this.data.Count) { dgr.XB = (byte)this.data[i + 11]; }
-                if (i + 12 < this.data.Count) { dgr.XC = (byte)this.data[i + 12]; }
-                if (i + 13 < this.data.Count) { dgr.XD = (byte)this.data[i + 13]; }
-                if (i + 14 < this.data.Count) { dgr.XE = (byte)this.data[i + 14]; }
-                if (i + 15 < this.data.Count) { dgr.XF = (byte)this.data[i + 15]; }
+                row.X0 = this.data[i];
+                if (i + 1 < this.data.Count) { row.X1 = this.data[i + 1]; }
+                if (i + 2 < this.data.Count) { row.X2 = this.data[i + 2]; }
+                if (i + 3 < this.data.Count) { row.X3 = this.data[i + 3]; }
+                if (i + 4 < this.data.Count) { row.X4 = this.data[i + 4]; }
+                if (i + 5 < this.data.Count) { row.X5 = this.data[i + 5]; }
+                if (i + 6 < this.data.Count) { row.X6 = this.data[i + 6]; }
+                if (i + 7 < this.data.Count) { row.X7 = this.data[i + 7]; }
+                if (i + 8 < this.data.Count) { row.X8 = this.data[i + 8]; }
+                if (i + 9 < this.data.Count) { row.X9 = this.data[i + 9]; }
+                if (i + 10 < this.data.Count) { row.XA = this.data[i + 10]; }
+                if (i + 11 < this.data.Count) { row.XB = this.data[i + 11]; }
+                if (i + 12 < this.data.Count) { row.XC = this.data[i + 12]; }
+                if (i + 13 < this.data.Count) { row.XD = this.data[i + 13]; }
+                if (i + 14 < this.data.Count) { row.XE = this.data[i + 14]; }
+                if (i + 15 < this.data.Count) { row.XF = this.data[i + 15]; }
 
-                this.DataList.Add(dgr);
+                this.DataList.Add(row);
             }
         }
 
