@@ -40,9 +40,9 @@ namespace BravaRex.Core.Client
                 systemInfo.Add(new ClientSystemInfoItem("Memory", "MemoryDefault Speed" + i, "Default Speed", GetSystemInfoProperty(memoryInfo, "Speed", i) + " MHz", string.Empty, i + 1, 3));
                 var capacity = GetSystemInfoProperty(memoryInfo, "Capacity", i);
                 // Summing raw Capacity bytes; an empty or non-numeric value counts as 0.
-                ulong memsize;
-                ulong.TryParse(capacity, out memsize);
-                memorySize += memsize;
+                ulong moduleSize;
+                ulong.TryParse(capacity, out moduleSize);
+                memorySize += moduleSize;
                 systemInfo.Add(new ClientSystemInfoItem("Memory", "MemoryCapacity" + i, "Capacity", WmiMemoryFormatter(capacity), string.Empty, i + 1, 4));
                 systemInfo.Add(new ClientSystemInfoItem("Memory", "MemoryManufacturer" + i, "Manufacturer", GetSystemInfoProperty(memoryInfo, "Manufacturer", i), string.Empty, i + 1, 5));
             }

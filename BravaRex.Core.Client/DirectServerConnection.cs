@@ -69,8 +69,7 @@ namespace BravaRex.Core.Client
                     return;
                 }
 
-                var local = Assembly.GetExecutingAssembly().Location;
-                var directory = Path.GetDirectoryName(local);
+                var directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 
                 string coreServerFile = Path.Combine(directory, "XtuCoreServer.dll");
 

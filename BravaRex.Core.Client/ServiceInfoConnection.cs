@@ -105,10 +105,10 @@ namespace BravaRex.Core.Client
                 return false;
             }
 
-            string retValue = systemInfoConnection.LookupItem(itemId);
+            string itemValue = systemInfoConnection.LookupItem(itemId);
             // TryParse returns false for null, empty, non-numeric or out-of-range text, and sets
             // value to 0. For example, "42" gives 42, while "4.2" gives false.
-            return int.TryParse(retValue, out value);
+            return int.TryParse(itemValue, out value);
         }
 
 

@@ -33,10 +33,10 @@ namespace BravaRex.Core.Client.Launcher
                 var binding = new NetNamedPipeBinding();
                 chanFactory = new ChannelFactory<IXtuUiLauncher>(binding, new EndpointAddress(UiLauncherBindingUri));
                 IXtuUiLauncher connection = chanFactory.CreateChannel();
-                int processid = -1;
+                int processId = -1;
                 // The call is synchronous over a named pipe and succeeds only if the launcher
                 // service is listening.
-                bool success = connection.TryStartProcess(path, args, suppressWindow, out processid);
+                bool success = connection.TryStartProcess(path, args, suppressWindow, out processId);
                 connection = null;
                 // Close runs before the result is checked, so the factory is released on both
                 // outcomes; it is nulled so the catch does not Abort it again.
@@ -45,10 +45,10 @@ namespace BravaRex.Core.Client.Launcher
 
                 if (success)
                 {
-                    Log.LogInformation("Process reported as started - PID: {0}", processid);
+                    Log.LogInformation("Process reported as started - PID: {0}", processId);
                     // Throws ArgumentException if the process has already exited; the catch block
                     // then turns that into a null return.
-                    return Process.GetProcessById(processid);
+                    return Process.GetProcessById(processId);
                 }
 
                 Log.LogInformation("Xtu launcher reports being unable to launch the specified process - see the launcher logs for details");

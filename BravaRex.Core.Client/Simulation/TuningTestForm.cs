@@ -109,11 +109,11 @@ namespace BravaRex.Core.Client.Simulation
 
         private void RunStress()
         {
-            var uttControls = this.tuningConnection.GetAvailableControls();
+            var controls = this.tuningConnection.GetAvailableControls();
 
             decimal ratio = 0;
             // A missing control leaves ratio at 0, so any threshold at or below 0 still triggers.
-            var ratioControl = uttControls.SingleOrDefault(p => p.Id == 0xD0000002);
+            var ratioControl = controls.SingleOrDefault(p => p.Id == 0xD0000002);
             if (ratioControl != null)
             {
                 ratio = ratioControl.ActiveValue;

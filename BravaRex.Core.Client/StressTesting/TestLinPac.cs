@@ -95,8 +95,7 @@ namespace BravaRex.Core.Client.StressTesting
             try
             {
                 // If this throws, numLogicalCores stays 0 and OMP_NUM_THREADS is later set to "0".
-                uint getNumCores = this.clientLibrary.ServiceInfo.Processor.GetLogicalCpuCoreCount();
-                this.numLogicalCores = getNumCores;
+                this.numLogicalCores = this.clientLibrary.ServiceInfo.Processor.GetLogicalCpuCoreCount();
             }
             catch (Exception e)
             {
