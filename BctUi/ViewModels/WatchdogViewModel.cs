@@ -76,8 +76,7 @@ namespace BctUi.ViewModels
             {
                 try
                 {
-                    var t = this.service.CurrentCountdownTime;
-                    return (int)t.TotalSeconds;
+                    return (int)this.service.CurrentCountdownTime.TotalSeconds;
                 }
                 catch( Exception e )
                 {
