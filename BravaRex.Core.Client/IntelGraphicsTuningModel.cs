@@ -99,7 +99,7 @@ namespace BravaRex.Core.Client
                     // equal. For example, MaxVoltage 3 gives 0, 1/256, 2/256 and 3/256.
                     for (decimal i = 0; i <= gtValues.MaxVoltage; i++)
                     {
-                        voltageSupportedValues.Add(i / 256.0M);
+                        voltageSupportedValues.Add(i / VoltageRatio);
                     }
 
                     var ratioSupportedValues = new List<decimal>();
@@ -107,12 +107,12 @@ namespace BravaRex.Core.Client
                     // give 10.0, 10.5 and 11.0.
                     for (decimal i = gtValues.MinFrequency; i <= gtValues.MaxFrequency; i += 50)
                     {
-                        ratioSupportedValues.Add(i / 100.0M);
+                        ratioSupportedValues.Add(i / FrequencyRatio);
                     }
 
                     this.enabled = gtValues.GfxOcEnabled;
-                    this.activeRatio = gtValues.CurrentFrequency / 100.0M;
-                    this.activeVoltage = gtValues.CurrentVoltage / 256.0M;
+                    this.activeRatio = gtValues.CurrentFrequency / FrequencyRatio;
+                    this.activeVoltage = gtValues.CurrentVoltage / VoltageRatio;
                     this.ratioSupportedValues = ratioSupportedValues;
                     this.voltageSupportedValues = voltageSupportedValues;
                     this.graphicsSupported = true;
