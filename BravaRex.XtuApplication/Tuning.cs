@@ -114,8 +114,8 @@ namespace BravaRex.XtuApplication
                 this.tuningControls.Add(proposedControl);
             }
 
-            // When the run-time turbo override is present, every control reported as a turbo ratio control is
-            // dropped before dependencies are resolved, so they cannot be proposed.
+            // When the run-time turbo override is present, every control reported as a turbo ratio
+            // control is dropped before dependencies are resolved, so they cannot be proposed.
             if (this.tuningControls.Contains(ctrl => ctrl.ControlId == (uint)TuningControlId.RunTimeTurboOverride))
             {
                 Log.LogInformation("Run-time turbo override present: removing all available turbo ratio controls.");
